@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+
+namespace Obnodex.Core.DataService.LuminexCsv.DataTypeParser
+{
+    using Obnodex.Core.LuminexCsv.Models;
+
+    public class Range : DataTypeBase
+    {
+        public override string[] Name { get; set; } = new string[] { "Range" };
+
+        /// <summary>
+        /// Per-location values come from the Location/Sample/analyte table.
+        /// </summary>
+        public override RunModel ParseCsv(List<string[]> csvFile, RunModel run) => LocationSampleAnalyteLoop(csvFile, run);
+
+        public override string ToString() => GetType().Name;
+    }
+}

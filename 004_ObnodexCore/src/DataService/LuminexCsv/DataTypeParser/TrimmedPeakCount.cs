@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace Obnodex.Core.DataService.LuminexCsv.DataTypeParser
+{
+    using Obnodex.Core.LuminexCsv.Models;
+
+    public class TrimmedPeakCount : DataTypeBase
+    {
+        /// <summary>
+        /// Both spellings are listed so either export label matches.
+        /// </summary>
+        public override string[] Name { get; set; } = new string[] { "TrimmedPeakCount", "Trimmed Peak Count" };
+
+        public override RunModel ParseCsv(List<string[]> csvFile, RunModel run) => LocationSampleAnalyteLoop(csvFile, run);
+        
+        public override string ToString() => GetType().Name;
+    }
+}
