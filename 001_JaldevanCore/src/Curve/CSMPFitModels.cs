@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.ComponentModel.DataAnnotations;
-using MPFit;
-using static MPFit.Mpfit;
 
 namespace Jaldevan.Core.Curve
 {

@@ -8,6 +8,15 @@ namespace Jaldevan.Core.Curve
 		[DynamicEnumValue(DisplayName = "No limit")]
 		none = 0,
 
+		[DynamicEnumValue(DisplayName = "5", LimitPercent = 5)]
+		CV5 = 5,
+
+		[DynamicEnumValue(DisplayName = "10", LimitPercent = 10)]
+		CV10 = 10,
+
+		[DynamicEnumValue(DisplayName = "15", LimitPercent = 15)]
+		CV15 = 15,
+
 		[DynamicEnumValue(DisplayName = "20", LimitPercent = 20)]
 		CV20 = 20,
 
