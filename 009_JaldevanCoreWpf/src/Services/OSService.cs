@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
 
-namespace Obnodex.Wpf.Services
+namespace Jaldevan.Core.Wpf.Services
 {
 
     public class OSService
@@ -73,6 +74,15 @@ namespace Obnodex.Wpf.Services
         public bool SetClipBoardContentsMultipleFormats(List<Tuple<object, string>> objectsAndFormats)
         {
             return _OS.SetClipBoardContentsMultipleFormats(objectsAndFormats);
+        }
+
+        /// <summary>
+        /// Shows cursor over the whole application, such as the wait cursor around long work;
+        /// null gives the normal cursor back.
+        /// </summary>
+        public void SetMouseCursor(Cursor cursor)
+        {
+            Mouse.OverrideCursor = cursor;
         }
 
         private class WindowsServices : OperatingSystemServices
