@@ -362,10 +362,10 @@ namespace Obnodex.Core.DataClasses
                     analyteModel.CurveData.Add(new CurveModel
                     {
                         AssaySet = "1",
-                        CurveFit = CurveFitEnum.C5pl,
-                        CurveWeighting = CurveWeightingEnum.Weight_1Y4,
-                        ConcentrationCvLimit = ConcentrationCvLimitEnum.Percent_20,
-                        RecoveryRange = RecoveryRangeEnum.Tolerance_20,
+                        CurveFit = CurveFitEnum.FivePL,
+                        CurveWeighting = CurveWeightingEnum.OneOverYSquared,
+                        ConcentrationCvLimit = ConcentrationCvLimitEnum.CV20,
+                        RecoveryRange = RecoveryRangeEnum.Twenty,
                         Units = null
                     });
                     analyteModel.NeedsCurveAndLoqCalculation = true;

@@ -447,7 +447,7 @@ namespace Obnodex.Core.DataService
             // Every type in the MetaDataParser namespace whose base type name contains "MetaData"
             // is created with a parameterless constructor and given the whole metadata block. Each
             // one can replace run.
-            var types = assembly.GetTypes().Where(t => t.Namespace.Contains(".DataService.LuminexCsv.MetaDataParser") && t.BaseType.ToString().Contains("MetaData"));
+            var types = assembly.GetTypes().Where(t => t.Namespace != null && t.Namespace.Contains(".DataService.LuminexCsv.MetaDataParser") && t.BaseType.ToString().Contains("MetaData"));
 
             foreach (var type in types)
             {
@@ -491,7 +491,7 @@ namespace Obnodex.Core.DataService
 
                     var assembly = Assembly.GetExecutingAssembly();
 
-                    var types = assembly.GetTypes().Where(t => t.Namespace.Contains(".DataService.LuminexCsv.DataTypeParser"));
+                    var types = assembly.GetTypes().Where(t => t.Namespace != null && t.Namespace.Contains(".DataService.LuminexCsv.DataTypeParser"));
                     foreach (var type in types.Where(d => d.BaseType.ToString().Contains("DataType")))
                     {
                         analyzedData = null;

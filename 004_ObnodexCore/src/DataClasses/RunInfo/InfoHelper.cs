@@ -1,4 +1,3 @@
-using Obnodex.Core.LuminexCsv.InputOutput;
 using Obnodex.Core.LuminexCsv.Models;
 using System;
 

@@ -1,0 +1,13 @@
+namespace Obnodex.Core.DataService.LuminexCsv
+{
+    /// <summary>
+    /// The standard CRC-32 (IEEE 802.3) that the instrument writes after "-- CRC --".
+    /// </summary>
+    public static class Crc32
+    {
+        public static uint Compute(byte[] data)
+        {
+            return System.IO.Hashing.Crc32.HashToUInt32(data);
+        }
+    }
+}
