@@ -1,6 +1,7 @@
 using Obnodex.Core.Logging;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace Obnodex.Core.Messenger
@@ -16,6 +17,19 @@ namespace Obnodex.Core.Messenger
         private static readonly MessengerService _instance = new MessengerService();
         #endregion singleton
         private IDictionary<string, List<Action<object>>> pl_dict = new Dictionary<string, List<Action<object>>>();
+        // The source file each callback was subscribed from, so Unsubscribe removes only the
+        // caller's own callbacks.
+        private IDictionary<Action<object>, string> _subscriberFiles = new Dictionary<Action<object>, string>();
+
+        /// <summary>
+        /// Tokens that more than one part of the program sends or subscribes to.
+        /// </summary>
+        public static class MessengerMessageType
+        {
+            public const string CopyingWells = "CopyingWells";
+            public const string RequestCopiedWells = "RequestCopiedWells";
+            public const string ServingCopiedWells = "ServingCopiedWells";
+        }
 
         public static MessengerService Instance
         {
@@ -36,6 +50,21 @@ namespace Obnodex.Core.Messenger
                 pl_dict.Add(token, list);
             }
             else pl_dict[token].Add(callback);
+            _subscriberFiles[callback] = method;
+        }
+
+        /// <summary>
+        /// Removes the callbacks of token that were subscribed from the calling source file.
+        /// </summary>
+        public void Unsubscribe(string token, [CallerFilePath] string method = null)
+        {
+            if (pl_dict.ContainsKey(token))
+            {
+                foreach (var callback in pl_dict[token].Where(c => _subscriberFiles.TryGetValue(c, out var file) && file == method).ToList())
+                {
+                    Unregister(token, callback);
+                }
+            }
         }
 
         public void Unregister(string token, Action<object> callback)
@@ -61,14 +90,14 @@ namespace Obnodex.Core.Messenger
         }
 
         // Step 2: NotifyColleagues is called
-        public void NotifyColleagues(string token, object args)
+        public void NotifyColleagues(string token, object args = null)
         {
             // loop through all methods and call it
             if (pl_dict.ContainsKey(token))
             {
-                // A callback that subscribes or unregisters on the same token during this loop
-                // changes the list and ends the enumeration with an exception.
-                foreach (Action<object> callback in pl_dict[token])
+                // The loop runs over a copy, so a callback may subscribe or unregister on the same
+                // token while it runs.
+                foreach (Action<object> callback in pl_dict[token].ToList())
                 {
                     callback.Invoke(args);
                 }

@@ -18,14 +18,13 @@ namespace Obnodex.Core.Stores
 
         /// <summary>
         /// The constructor subscribes once per key, so a second construction does not add duplicate
-        /// handlers to the messenger.
+        /// handlers to the messenger. The reply key is always subscribed: another part (such as a
+        /// one-shot reply handler) may have subscribed to it first, and the store must still hear
+        /// the replies its dialogs wait for.
         /// </summary>
         private MessageStore()
         {
-            if (!MessengerService.Instance.MessageKeyExists("MainMessageServiceResponse"))
-            {
-                MessengerService.Instance.Subscribe("MainMessageServiceResponse", OnMainMessageServiceResponse);
-            }
+            MessengerService.Instance.Subscribe("MainMessageServiceResponse", OnMainMessageServiceResponse);
 
             if (!MessengerService.Instance.MessageKeyExists("MessageStoreClosing"))
                 MessengerService.Instance.Subscribe("MessageStoreClosing", MessageStoreClosing);
