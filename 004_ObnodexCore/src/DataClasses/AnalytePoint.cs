@@ -1304,6 +1304,21 @@ namespace Obnodex.Core.DataClasses
         }
 
         /// <summary>
+        /// Puts Included back as the CSV import set it: standards and controls need an expected
+        /// concentration and a median MFI, unknowns and blanks a median MFI, and unassigned wells
+        /// are left out.
+        /// </summary>
+        public void ResetIncludedToImported()
+        {
+            if (SampleUse == SampleUseEnum.Standard || SampleUse == SampleUseEnum.Control)
+                Included = ExpectedConcentration != null && Mfi != null;
+            else if (SampleUse == SampleUseEnum.Unknown || SampleUse == SampleUseEnum.Blank)
+                Included = Mfi != null;
+            else
+                Included = false;
+        }
+
+        /// <summary>
         /// Returns the mean MFI of the included blanks, or whatever CalcMean gives for no values.
         /// When updateNetMfis is true, every point's NetMfi is set to Mfi minus that mean, blanks
         /// included. For example, blanks of 140 and 160 give 150, so a point with Mfi 1200 gets

@@ -13,7 +13,7 @@ namespace Obnodex.Core.DataClasses
         private string _assaySet;
         private CurveFitEnum _curveFit;
         private CurveWeightingEnum _curveWeighting;
-        private ConcentrationCvLimitEnum _concentrationCvLimit;
+        private ConcentrationCvLimitEnum? _concentrationCvLimit;
         private RecoveryRangeEnum? _recoveryRange;
         private string _units;
         private double? _lloq;
@@ -60,7 +60,7 @@ namespace Obnodex.Core.DataClasses
             }
         }
 
-        public ConcentrationCvLimitEnum ConcentrationCvLimit
+        public ConcentrationCvLimitEnum? ConcentrationCvLimit
         {
             get { return _concentrationCvLimit; }
             set
@@ -191,7 +191,7 @@ namespace Obnodex.Core.DataClasses
                 CurveOps.GetLimits(Coefficients,
                     standards.Select(p => p.ExpectedConcentration).ToArray(),
                     standards.Select(p => p.NetMfi).ToArray(),
-                    ConcentrationCvLimit != ConcentrationCvLimitEnum.none, ConcentrationCvLimit.ToLimitPercent(),
+                    ConcentrationCvLimit.HasValue && ConcentrationCvLimit != ConcentrationCvLimitEnum.none, ConcentrationCvLimit?.ToLimitPercent() ?? double.PositiveInfinity,
                     RecoveryRange.HasValue && RecoveryRange != RecoveryRangeEnum.None, RecoveryRange?.ToTolerancePercent() ?? double.PositiveInfinity,
                     true, true, false, out lloq, out uloq);
             }

@@ -155,7 +155,7 @@ namespace Obnodex.Curve.Models
 			else if (e.PropertyName == "SampleName")
 			{
 				var analytePointReplicate = sender as AnalytePoint;
-				if (analytePointReplicate.SampleUse != SampleUseEnum.none)   // replicates without a sample use have no aggregate
+				if (analytePointReplicate.SampleUse != SampleUseEnum.None)   // replicates without a sample use have no aggregate
 				{
 					var aggy = FindAggregateByReference(analytePointReplicate);
 					// Assumes a replicate with a sample use always has an aggregate. A null here
@@ -166,7 +166,7 @@ namespace Obnodex.Curve.Models
 			else if (e.PropertyName == "ExpectedConcentration")
 			{
 				var analytePointReplicate = sender as AnalytePoint;
-				if (analytePointReplicate.SampleUse != SampleUseEnum.none)   // replicates without a sample use have no aggregate
+				if (analytePointReplicate.SampleUse != SampleUseEnum.None)   // replicates without a sample use have no aggregate
 				{
 					var aggy = FindAggregateByReference(analytePointReplicate);
 					aggy.UpdateExpectedConcentrationFromReplicates();
@@ -175,7 +175,7 @@ namespace Obnodex.Curve.Models
 			else if (e.PropertyName == "GroupNumber")
 			{
 				var analytePointReplicate = sender as AnalytePoint;
-				if (analytePointReplicate.SampleUse != SampleUseEnum.none)   // replicates without a sample use have no aggregate
+				if (analytePointReplicate.SampleUse != SampleUseEnum.None)   // replicates without a sample use have no aggregate
 				{
 					// Group number decides which aggregate a replicate belongs to, except for
 					// unknowns, which all share one.
@@ -185,7 +185,7 @@ namespace Obnodex.Curve.Models
 			else if (e.PropertyName == "DilutionFactor")
 			{
 				var analytePointReplicate = sender as AnalytePoint;
-				if (analytePointReplicate.SampleUse != SampleUseEnum.none)   // replicates without a sample use have no aggregate
+				if (analytePointReplicate.SampleUse != SampleUseEnum.None)   // replicates without a sample use have no aggregate
 				{
 					var aggy = FindAggregateByReference(analytePointReplicate);
 					aggy.UpdateDilutionFactorFromReplicates();
@@ -215,7 +215,7 @@ namespace Obnodex.Curve.Models
 				}
 			}
 			// Add it to it's new revised location
-			if (replicate.SampleUse != SampleUseEnum.none)
+			if (replicate.SampleUse != SampleUseEnum.None)
 			{
 				// Either joins an existing aggregate with the same sample use and group or creates
 				// a new one.
@@ -259,8 +259,8 @@ namespace Obnodex.Curve.Models
 			{
 				switch (replicate.SampleUse)
 				{
-					case SampleUseEnum.expectedControl:
-						if (a.SampleUse != SampleUseEnum.expectedControl)
+					case SampleUseEnum.Control:
+						if (a.SampleUse != SampleUseEnum.Control)
 						{
 							continue;
 						}
@@ -269,8 +269,8 @@ namespace Obnodex.Curve.Models
 							return a;
 						}
 						break;
-					case SampleUseEnum.observedControl:
-						if (a.SampleUse != SampleUseEnum.observedControl)
+					case SampleUseEnum.Standard:
+						if (a.SampleUse != SampleUseEnum.Standard)
 						{
 							continue;
 						}
@@ -279,18 +279,8 @@ namespace Obnodex.Curve.Models
 							return a;
 						}
 						break;
-					case SampleUseEnum.standard:
-						if (a.SampleUse != SampleUseEnum.standard)
-						{
-							continue;
-						}
-						if (a.GroupNumber == replicate.GroupNumber)
-						{
-							return a;
-						}
-						break;
-					case SampleUseEnum.unknown:
-						if (a.SampleUse == SampleUseEnum.unknown)   // only show one curl along with it's expectedconc
+					case SampleUseEnum.Unknown:
+						if (a.SampleUse == SampleUseEnum.Unknown)   // only show one curl along with it's expectedconc
 						{
 							return a;
 						}
@@ -306,7 +296,7 @@ namespace Obnodex.Curve.Models
 		private AnalytePoint AddReplicate(AnalytePoint rep)
 		{
 			AnalytePoint aggy = null;
-			if (rep.SampleUse != SampleUseEnum.none)
+			if (rep.SampleUse != SampleUseEnum.None)
 			{
 				aggy = FindAggregateByValue(rep);
 				if (aggy == null)

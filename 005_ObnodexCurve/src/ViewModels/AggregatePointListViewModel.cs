@@ -1,5 +1,4 @@
 using Jaldevan.Core;
-using DevExpress.Data.TreeList;
 using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.Grid.TreeList;
 using Obnodex.Core.DataClasses;
@@ -188,10 +187,10 @@ namespace Obnodex.Curve.ViewModels
             AnalytePoint point = (AnalytePoint)currentItem;
 
             // Keep the order background, then curve, then LOQ the same as in RowDoubleClicked.
-            if ((point.SampleUse == SampleUseEnum.Background ||
+            if ((point.SampleUse == SampleUseEnum.Blank ||
                         point.SampleUse == SampleUseEnum.Standard))
             {
-                if (point.SampleUse == SampleUseEnum.Background)
+                if (point.SampleUse == SampleUseEnum.Blank)
                 {
                     AnalytePoint.CalculateBackground(Points, true);
                 }
@@ -223,10 +222,10 @@ namespace Obnodex.Curve.ViewModels
             {
                 point.Included = !point.Included;
 
-                if ((point.SampleUse == SampleUseEnum.Background ||
+                if ((point.SampleUse == SampleUseEnum.Blank ||
                              point.SampleUse == SampleUseEnum.Standard))
                 {
-                    if (point.SampleUse == SampleUseEnum.Background)
+                    if (point.SampleUse == SampleUseEnum.Blank)
                     {
                         AnalytePoint.CalculateBackground(Points, true);
                     }

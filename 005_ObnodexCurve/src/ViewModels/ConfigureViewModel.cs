@@ -45,26 +45,26 @@ namespace Obnodex.Curve.ViewModels
             // These lists set the choices offered in the screen. A curve value that is not in them
             // can still be stored and compared.
             _curveFits = new ObservableCollection<CurveFitEnum>();
-            _curveFits.Add(CurveFitEnum.Linear);
-            _curveFits.Add(CurveFitEnum.Quadratic);
+            _curveFits.Add(CurveFitEnum.FourPL);
+            _curveFits.Add(CurveFitEnum.FivePL);
             // The null summaries and selections are filled in only once Analytes is assigned or
             // SelectedAnalyte is set.
             _allCurvesCurveFit = null;
             _selectedCurveFit = null;
 
             _curveWeightings = new ObservableCollection<CurveWeightingEnum>();
-            _curveWeightings.Add(CurveWeightingEnum.Uniform);
-            _curveWeightings.Add(CurveWeightingEnum.Proportional);
-            _curveWeightings.Add(CurveWeightingEnum.Square);
+            _curveWeightings.Add(CurveWeightingEnum.None);
+            _curveWeightings.Add(CurveWeightingEnum.OneOverY);
+            _curveWeightings.Add(CurveWeightingEnum.OneOverYSquared);
 
             _allCurvesCurveWeighting = null;
             _selectedCurveWeighting = null;
 
             _recoveryRanges = new ObservableCollection<RecoveryRangeEnum>();
-            _recoveryRanges.Add(RecoveryRangeEnum.NoMore40);
-            _recoveryRanges.Add(RecoveryRangeEnum.NoMore30);
-            _recoveryRanges.Add(RecoveryRangeEnum.NoMore20);
-            _recoveryRanges.Add(RecoveryRangeEnum.NoMore10);
+            _recoveryRanges.Add(RecoveryRangeEnum.Forty);
+            _recoveryRanges.Add(RecoveryRangeEnum.Thirty);
+            _recoveryRanges.Add(RecoveryRangeEnum.Twenty);
+            _recoveryRanges.Add(RecoveryRangeEnum.Ten);
 
             _allCurvesRecoveryRange = null;
             _selectedRecoveryRange = null;
@@ -424,7 +424,7 @@ namespace Obnodex.Curve.ViewModels
                         // A fit of None counts the same as no curve for this assay set. So an
                         // analyte with fit None and one with no matching curve do not make the
                         // summary mixed.
-                        if (curve != null && curve.CurveFit != CurveFitEnum.None) { temp = curve.CurveFit; } 
+                        if (curve != null && curve.CurveFit != CurveFitEnum.NotSet) { temp = curve.CurveFit; } 
                         else { temp = null; }
 
                         // The first analyte with curve data sets the reference value. Any later

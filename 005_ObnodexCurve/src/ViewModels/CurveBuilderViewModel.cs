@@ -763,10 +763,10 @@ namespace Obnodex.Curve.ViewModels
                     curve = new CurveModel
                     {
                         AssaySet = _selectedAssaySet,
-                        CurveFit = CurveFitEnum.FourPLFit,
-                        CurveWeighting = CurveWeightingEnum.AutoWeight,
-                        RecoveryRange = RecoveryRangeEnum.Percent20,
-                        ConcentrationCvLimit = ConcentrationCvLimitEnum.Percent20,
+                        CurveFit = CurveFitEnum.FourPL,
+                        CurveWeighting = CurveWeightingEnum.OneOverYSquared,
+                        RecoveryRange = RecoveryRangeEnum.Twenty,
+                        ConcentrationCvLimit = ConcentrationCvLimitEnum.CV20,
                         Units = null
                     };
                     analyte.CurveData.Add(curve);
@@ -864,7 +864,7 @@ namespace Obnodex.Curve.ViewModels
 
         private void AggregatePointListViewModel_PropertyChanging(object sender, PropertyChangingEventArgs e)
         {
-            if (e.PropertyName == nameof(AggregatePointListViewModel.AggregateCollection))
+            if (e.PropertyName == "AggregateCollection")
             {
                 if (sender is AggregatePointListViewModel vm)
                 {

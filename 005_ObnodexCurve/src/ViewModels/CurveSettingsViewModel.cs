@@ -27,20 +27,20 @@ namespace Obnodex.Curve.ViewModels
             // fit dropdown
             _curveFits = new ObservableCollection<CurveFitEnum>();
             // The order of items added to each list is the order shown in its dropdown.
-            _curveFits.Add(CurveFitEnum.FourPl);
-            _curveFits.Add(CurveFitEnum.FourPlRepeats);
+            _curveFits.Add(CurveFitEnum.FourPL);
+            _curveFits.Add(CurveFitEnum.FivePL);
             _selectedCurveFit = null;
 
             // weightings dropdown
             _curveWeightings = new ObservableCollection<CurveWeightingEnum>();
             _curveWeightings.Add(CurveWeightingEnum.None);
-            _curveWeightings.Add(CurveWeightingEnum.OneByYsq);
-            _curveWeightings.Add(CurveWeightingEnum.OneByXsq);
+            _curveWeightings.Add(CurveWeightingEnum.OneOverYSquared);
+            _curveWeightings.Add(CurveWeightingEnum.OneOverY);
             _selectedCurveWeighting = null;
 
             // Recovery Range combobox
             _recoveryRanges = new ObservableCollection<RecoveryRangeEnum>();
-            _recoveryRanges.Add(RecoveryRangeEnum.NoRecoveryRange);
+            _recoveryRanges.Add(RecoveryRangeEnum.None);
             _recoveryRanges.Add(RecoveryRangeEnum.Forty);
             _recoveryRanges.Add(RecoveryRangeEnum.Thirty);
             _recoveryRanges.Add(RecoveryRangeEnum.Twenty);
@@ -49,15 +49,15 @@ namespace Obnodex.Curve.ViewModels
 
             // Concentration Cv Limit combobox
             _concentrationCvLimits = new ObservableCollection<ConcentrationCvLimitEnum>();
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.NoCvLimit);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.Five);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.Ten);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.Fifteen);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.Twenty);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.TwentyFive);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.Thirty);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.ThirtyFive);
-            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.Forty);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.none);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV5);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV10);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV15);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV20);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV25);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV30);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV35);
+            _concentrationCvLimits.Add(ConcentrationCvLimitEnum.CV40);
             _selectedConcentrationCvLimit = null;
 
             // Each command runs with a single ignored parameter and has no can-execute check, so
@@ -419,7 +419,7 @@ namespace Obnodex.Curve.ViewModels
         /// Every analyte is flagged for outlier removal, but only the selected analyte is
         /// recalculated now. The others keep the flag until their own calculations run.
         /// </summary>
-        private void RemoveOutliersAllCurves(object parameter)
+        internal void RemoveOutliersAllCurves(object parameter)
         {
             Trace.WriteLine("Remove outliers all");
 
@@ -441,7 +441,7 @@ namespace Obnodex.Curve.ViewModels
         /// <summary>
         /// Does nothing when no analyte is selected.
         /// </summary>
-        private void RemoveOutliersCurrentCurve(object parameter)
+        internal void RemoveOutliersCurrentCurve(object parameter)
         {
             Trace.WriteLine("Remove outliers current");
 
@@ -461,7 +461,7 @@ namespace Obnodex.Curve.ViewModels
         /// sets flags and does not recalculate, so those analytes refit later. It does nothing
         /// without a fit selection.
         /// </summary>
-        private void CopyCurveFitToAllCurves(object parameter)
+        internal void CopyCurveFitToAllCurves(object parameter)
         {
             Trace.WriteLine("Copy Curve Fit");
 
@@ -499,7 +499,7 @@ namespace Obnodex.Curve.ViewModels
         /// Copies the weighting to every other analyte in the same way as the fit copy. It flags
         /// the curve and LOQ for recalculation later and does nothing without a selection.
         /// </summary>
-        private void CopyCurveWeightingToAllCurves(object parameter)
+        internal void CopyCurveWeightingToAllCurves(object parameter)
         {
             Trace.WriteLine("Copy Curve Weighting");
 
@@ -531,7 +531,7 @@ namespace Obnodex.Curve.ViewModels
         /// Copies the recovery range to every other analyte. Only the LOQ is flagged, and it does
         /// nothing without a selection.
         /// </summary>
-        private void CopyRecoveryRangeToAllCurves(object parameter)
+        internal void CopyRecoveryRangeToAllCurves(object parameter)
         {
             Trace.WriteLine("Copy Recovery Range");
 
@@ -563,7 +563,7 @@ namespace Obnodex.Curve.ViewModels
         /// Copies the CV limit to every other analyte and flags only the LOQ. A null selection
         /// returns early, so this copy never writes null, unlike the setter.
         /// </summary>
-        private void CopyConcentrationCvLimitToAllCurves(object parameter)
+        internal void CopyConcentrationCvLimitToAllCurves(object parameter)
         {
             Trace.WriteLine("Copy Concentration CV Limit");
 
