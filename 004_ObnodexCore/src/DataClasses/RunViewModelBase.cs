@@ -82,6 +82,7 @@ namespace Obnodex.Core.DataClasses
             var oldAnalytes = _analytes;
             _analytes = runData?.Analytes;
             OnSetAnalytes(oldAnalytes, _analytes);
+            NotifyOnPropertyChanged("Analytes");
         }
 
         protected virtual void OnSetRunData(RunData runData)
