@@ -1,11 +1,14 @@
 // Stand-in for the DevExpress tree-list grid (DevExpress.Xpf.Grid), which no package registry here serves.
 // It is plain: TreeListControl shows its TreeListView, a stock ListView whose rows are the nodes built from
 // ItemsSource (children from ChildNodesPath, expanded as ExpandStateFieldName says) and whose GridView columns
-// are the TreeListColumns, a bool column as a check box. Only the members this program's code and XAML use.
+// are the visible TreeListColumns (from Columns or generated from ColumnsSource with ColumnGeneratorStyle), each
+// cell a LightweightCellEditor in the column's CellStyle, a bool column as a check box whose click is posted as a
+// cell edit. Only the members this program's code and XAML use.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
@@ -14,9 +17,51 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
+using DevExpress.Data;
+using DevExpress.Utils;
+using DevExpress.Xpf.Editors.Settings;
 using DevExpress.Xpf.Grid.TreeList;
 
 [assembly: XmlnsDefinition("http://schemas.devexpress.com/winfx/2008/xaml/grid", "DevExpress.Xpf.Grid")]
+
+namespace DevExpress.Utils
+{
+	public enum DefaultBoolean
+	{
+		Default,
+		True,
+		False,
+	}
+}
+
+namespace DevExpress.Data
+{
+	public enum ColumnSortOrder
+	{
+		None,
+		Ascending,
+		Descending,
+	}
+}
+
+namespace DevExpress.Xpf.Editors.Settings
+{
+	public enum EditSettingsHorizontalAlignment
+	{
+		Default,
+		Left,
+		Center,
+		Right,
+		Stretch,
+	}
+
+	public class TextEditSettings
+	{
+		public string DisplayFormat { get; set; }
+
+		public EditSettingsHorizontalAlignment HorizontalContentAlignment { get; set; }
+	}
+}
 
 namespace DevExpress.Xpf.Grid.TreeList
 {
@@ -26,58 +71,6 @@ namespace DevExpress.Xpf.Grid.TreeList
 		Row,
 		EmptyArea,
 		EmptySpaceAtTheRight,
-	}
-}
-
-namespace DevExpress.Xpf.Grid
-{
-	public class TreeListNode
-	{
-		public TreeListNode(object content, TreeListNode parent)
-		{
-			Content = content;
-			ParentNode = parent;
-			Nodes = new List<TreeListNode>();
-		}
-
-		public object Content { get; }
-
-		public TreeListNode ParentNode { get; }
-
-		public List<TreeListNode> Nodes { get; }
-
-		public int RowHandle { get; internal set; }
-
-		/// <summary>Indented caption of the row, for the first column.</summary>
-		public string Indent => ParentNode == null ? (Nodes.Count > 0 ? (IsExpanded ? "- " : "+ ") : string.Empty) : "    ";
-
-		internal string ExpandStateFieldName { get; set; }
-
-		public bool IsExpanded
-		{
-			get { return ExpandStateFieldName != null && TreeListControl.GetPropertyValue(Content, ExpandStateFieldName) as bool? == true; }
-			set { TreeListControl.SetPropertyValue(Content, ExpandStateFieldName, value); }
-		}
-	}
-
-	public class TreeListColumn : DependencyObject
-	{
-		public string FieldName { get; set; }
-
-		public object Header { get; set; }
-
-		public object HeaderCaption => Header ?? FieldName;
-
-		public bool Visible { get; set; } = true;
-	}
-
-	public class TreeListViewHitInfo
-	{
-		public int RowHandle { get; internal set; }
-
-		public bool InNodeExpandButton { get; internal set; }
-
-		public TreeListViewHitTest HitTest { get; internal set; }
 	}
 
 	public class TreeListCellValueChangedEventArgs : RoutedEventArgs
@@ -101,6 +94,159 @@ namespace DevExpress.Xpf.Grid
 	}
 
 	public delegate void TreeListCellValueChangedEventHandler(object sender, TreeListCellValueChangedEventArgs e);
+}
+
+namespace DevExpress.Xpf.Grid
+{
+	public class TreeListNode
+	{
+		public TreeListNode(object content, TreeListNode parent)
+		{
+			Content = content;
+			ParentNode = parent;
+			Nodes = new List<TreeListNode>();
+		}
+
+		public object Content { get; }
+
+		/// <summary>The row object, as cell bindings and cell styles read it ("Data.Name").</summary>
+		public object Data => Content;
+
+		public TreeListNode ParentNode { get; }
+
+		public List<TreeListNode> Nodes { get; }
+
+		public int RowHandle { get; internal set; }
+
+		/// <summary>Indented caption of the row, for the first column.</summary>
+		public string Indent => ParentNode == null ? (Nodes.Count > 0 ? (IsExpanded ? "- " : "+ ") : string.Empty) : "    ";
+
+		internal string ExpandStateFieldName { get; set; }
+
+		public bool IsExpanded
+		{
+			get { return ExpandStateFieldName != null && TreeListControl.GetPropertyValue(Content, ExpandStateFieldName) as bool? == true; }
+			set { TreeListControl.SetPropertyValue(Content, ExpandStateFieldName, value); }
+		}
+	}
+
+	/// <summary>
+	/// A column keeps what is set on it; any change rebuilds the columns of the view that shows it.
+	/// </summary>
+	public class GridColumnBase : FrameworkContentElement
+	{
+		private string _fieldName;
+		private object _header;
+		private bool _visible = true;
+		private int? _visibleIndex;
+		private double _width;
+		private BindingBase _binding;
+		private Style _cellStyle;
+		private TextEditSettings _editSettings;
+		private DefaultBoolean _allowEditing;
+
+		internal event Action Changed;
+
+		/// <summary>The row property shown; a column bound through Binding reads its binding's path.</summary>
+		public string FieldName
+		{
+			get { return _fieldName ?? (_binding as Binding)?.Path?.Path; }
+			set { _fieldName = value; Changed?.Invoke(); }
+		}
+
+		public object Header
+		{
+			get { return _header; }
+			set { _header = value; Changed?.Invoke(); }
+		}
+
+		public object HeaderCaption => Header ?? FieldName;
+
+		public bool Visible
+		{
+			get { return _visible; }
+			set { _visible = value; Changed?.Invoke(); }
+		}
+
+		public int VisibleIndex
+		{
+			get { return _visibleIndex ?? int.MaxValue; }
+			set { _visibleIndex = value; Changed?.Invoke(); }
+		}
+
+		public double Width
+		{
+			get { return _width; }
+			set { _width = value; Changed?.Invoke(); }
+		}
+
+		public BindingBase Binding
+		{
+			get { return _binding; }
+			set { _binding = value; Changed?.Invoke(); }
+		}
+
+		public Style CellStyle
+		{
+			get { return _cellStyle; }
+			set { _cellStyle = value; Changed?.Invoke(); }
+		}
+
+		public TextEditSettings EditSettings
+		{
+			get { return _editSettings; }
+			set { _editSettings = value; Changed?.Invoke(); }
+		}
+
+		public DefaultBoolean AllowEditing
+		{
+			get { return _allowEditing; }
+			set { _allowEditing = value; Changed?.Invoke(); }
+		}
+
+		public string SortFieldName { get; set; }
+
+		public DefaultBoolean AllowSorting { get; set; }
+
+		public ColumnSortOrder SortOrder { get; set; }
+	}
+
+	public class TreeListColumn : GridColumnBase
+	{
+	}
+
+	public class LightweightCellEditorBase : ContentControl
+	{
+	}
+
+	public class LightweightCellEditor : LightweightCellEditorBase
+	{
+	}
+
+	public class TreeListViewHitInfo
+	{
+		public int RowHandle { get; internal set; }
+
+		public bool InNodeExpandButton { get; internal set; }
+
+		public TreeListViewHitTest HitTest { get; internal set; }
+
+		public TreeListColumn Column { get; internal set; }
+	}
+
+	public class RowDoubleClickEventArgs : RoutedEventArgs
+	{
+		public RowDoubleClickEventArgs(RoutedEvent routedEvent, TreeListView source, TreeListViewHitInfo hitInfo)
+			: base(routedEvent, source)
+		{
+			HitInfo = hitInfo;
+		}
+
+		public TreeListViewHitInfo HitInfo { get; }
+	}
+
+	public delegate void RowDoubleClickEventHandler(object sender, RowDoubleClickEventArgs e);
+
 
 	public class TreeListControl : ContentControl
 	{
@@ -114,6 +260,9 @@ namespace DevExpress.Xpf.Grid
 		public static readonly DependencyProperty CurrentItemProperty = DependencyProperty.Register("CurrentItem",
 			typeof(object), typeof(TreeListControl), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
+		public static readonly DependencyProperty ColumnsSourceProperty = DependencyProperty.Register("ColumnsSource",
+			typeof(IEnumerable), typeof(TreeListControl), new PropertyMetadata(null, (d, e) => ((TreeListControl)d).OnColumnsSourceChanged(e.OldValue, e.NewValue)));
+
 		public static readonly DependencyProperty ViewProperty = DependencyProperty.Register("View",
 			typeof(TreeListView), typeof(TreeListControl), new PropertyMetadata(null, (d, e) => ((TreeListControl)d).OnViewChanged((TreeListView)e.NewValue)));
 
@@ -122,13 +271,30 @@ namespace DevExpress.Xpf.Grid
 		public TreeListControl()
 		{
 			Columns = new ObservableCollection<TreeListColumn>();
-			Columns.CollectionChanged += (s, e) => View?.RefreshColumns();
+			Columns.CollectionChanged += (s, e) =>
+			{
+				foreach (TreeListColumn column in e.NewItems ?? new TreeListColumn[0])
+				{
+					column.Changed += () => View?.RefreshColumns();
+				}
+
+				View?.RefreshColumns();
+			};
 			SelectedItems = new ObservableCollection<object>();
 		}
 
 		public ObservableCollection<TreeListColumn> Columns { get; }
 
 		public IList SelectedItems { get; }
+
+		/// <summary>Each item gets a column in ColumnGeneratorStyle, with the item as its DataContext.</summary>
+		public IEnumerable ColumnsSource
+		{
+			get { return (IEnumerable)GetValue(ColumnsSourceProperty); }
+			set { SetValue(ColumnsSourceProperty, value); }
+		}
+
+		public Style ColumnGeneratorStyle { get; set; }
 
 		public IEnumerable ItemsSource
 		{
@@ -169,7 +335,33 @@ namespace DevExpress.Xpf.Grid
 		public string GetCellDisplayText(int rowHandle, string fieldName)
 		{
 			TreeListNode node = View?.GetNodeByRowHandle(rowHandle);
-			return node == null ? string.Empty : Convert.ToString(GetPropertyValue(node.Content, fieldName)) ?? string.Empty;
+			object value = node == null ? null : GetPropertyValue(node.Content, fieldName);
+			string format = Columns.FirstOrDefault(c => c.FieldName == fieldName)?.EditSettings?.DisplayFormat;
+			return format != null && value is IFormattable formattable ? formattable.ToString(format, null) : Convert.ToString(value) ?? string.Empty;
+		}
+
+		private void OnColumnsSourceChanged(object oldSource, object newSource)
+		{
+			if (oldSource is INotifyCollectionChanged oldNotifying)
+			{
+				oldNotifying.CollectionChanged -= ColumnsSource_CollectionChanged;
+			}
+
+			if (newSource is INotifyCollectionChanged newNotifying)
+			{
+				newNotifying.CollectionChanged += ColumnsSource_CollectionChanged;
+			}
+
+			ColumnsSource_CollectionChanged(null, null);
+		}
+
+		private void ColumnsSource_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+		{
+			Columns.Clear();
+			foreach (object item in ColumnsSource ?? new object[0])
+			{
+				Columns.Add(new TreeListColumn { DataContext = item, Style = ColumnGeneratorStyle });
+			}
 		}
 
 		internal void RefreshData()
@@ -191,11 +383,18 @@ namespace DevExpress.Xpf.Grid
 			}
 		}
 
+		/// <summary>Reads a property path such as "AnalytePoints[2].ActiveFieldValue".</summary>
 		internal static object GetPropertyValue(object item, string path)
 		{
-			foreach (string name in (path ?? string.Empty).Split('.'))
+			foreach (string part in (path ?? string.Empty).Split('.'))
 			{
-				item = item?.GetType().GetProperty(name)?.GetValue(item);
+				string[] nameAndIndex = part.TrimEnd(']').Split('[');
+				item = item?.GetType().GetProperty(nameAndIndex[0])?.GetValue(item);
+				if (nameAndIndex.Length > 1 && item is IList list)
+				{
+					int index = int.Parse(nameAndIndex[1]);
+					item = index < list.Count ? list[index] : null;
+				}
 			}
 
 			return item;
@@ -228,13 +427,20 @@ namespace DevExpress.Xpf.Grid
 					DataControl.SelectedItem = node.Content;
 				}
 			};
-			MouseDoubleClick += (s, e) => RaiseEvent(new RoutedEventArgs(RowDoubleClickEvent, this));
+			MouseDoubleClick += (s, e) =>
+			{
+				TreeListViewHitInfo hitInfo = CalcHitInfo(e.GetPosition(this));
+				if (hitInfo.RowHandle >= 0)
+				{
+					RaiseEvent(new RowDoubleClickEventArgs(RowDoubleClickEvent, this, hitInfo));
+				}
+			};
 		}
 
 		public static readonly RoutedEvent RowDoubleClickEvent = EventManager.RegisterRoutedEvent("RowDoubleClick",
-			RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(TreeListView));
+			RoutingStrategy.Bubble, typeof(RowDoubleClickEventHandler), typeof(TreeListView));
 
-		public event RoutedEventHandler RowDoubleClick
+		public event RowDoubleClickEventHandler RowDoubleClick
 		{
 			add { AddHandler(RowDoubleClickEvent, value); }
 			remove { RemoveHandler(RowDoubleClickEvent, value); }
@@ -262,7 +468,7 @@ namespace DevExpress.Xpf.Grid
 
 		public List<TreeListNode> Nodes { get; }
 
-		public IList<TreeListColumn> VisibleColumns => DataControl?.Columns.Where(c => c.Visible).ToList() ?? new List<TreeListColumn>();
+		public IList<TreeListColumn> VisibleColumns => DataControl?.Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex).ToList() ?? new List<TreeListColumn>();
 
 		public TreeListNode GetNodeByRowHandle(int rowHandle)
 		{
@@ -273,8 +479,14 @@ namespace DevExpress.Xpf.Grid
 		{
 			var hitInfo = new TreeListViewHitInfo { RowHandle = -1, HitTest = TreeListViewHitTest.EmptyArea };
 			DependencyObject hit = InputHitTest(point) as DependencyObject;
+			DependencyObject cell = null;
 			while (hit != null && !(hit is ListViewItem))
 			{
+				if (VisualTreeHelper.GetParent(hit) is GridViewRowPresenter)
+				{
+					cell = hit;
+				}
+
 				hit = VisualTreeHelper.GetParent(hit);
 			}
 
@@ -282,6 +494,11 @@ namespace DevExpress.Xpf.Grid
 			{
 				hitInfo.RowHandle = node.RowHandle;
 				hitInfo.HitTest = TreeListViewHitTest.Row;
+				if (cell != null)
+				{
+					int columnIndex = ((Panel)VisualTreeHelper.GetParent(cell)).Children.IndexOf((UIElement)cell);
+					hitInfo.Column = VisibleColumns.ElementAtOrDefault(columnIndex);
+				}
 			}
 
 			return hitInfo;
@@ -297,17 +514,26 @@ namespace DevExpress.Xpf.Grid
 			SetExpanded(false);
 		}
 
-		/// <summary>The stand-in has no cell editors open, so there is nothing to post or close.</summary>
+		private TreeListCellValueChangedEventArgs _pendingEdit;
+
+		/// <summary>Writes the value of the cell being edited to its row.</summary>
 		public void PostEditor()
 		{
+			if (_pendingEdit != null)
+			{
+				TreeListControl.SetPropertyValue(_pendingEdit.Row, _pendingEdit.Column.FieldName, _pendingEdit.Value);
+				_pendingEdit = null;
+			}
 		}
 
 		public void HideEditor()
 		{
+			_pendingEdit = null;
 		}
 
 		public void CloseEditor()
 		{
+			PostEditor();
 		}
 
 		internal void SelectContent(object content)
@@ -396,6 +622,11 @@ namespace DevExpress.Xpf.Grid
 			foreach (TreeListColumn column in VisibleColumns)
 			{
 				var gridColumn = new GridViewColumn { Header = column.HeaderCaption };
+				if (column.Width > 0)
+				{
+					gridColumn.Width = column.Width;
+				}
+
 				var cell = new FrameworkElementFactory(typeof(StackPanel));
 				cell.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
 				if (first)
@@ -407,22 +638,35 @@ namespace DevExpress.Xpf.Grid
 				}
 
 				var valueType = DataControl?.ItemsSource?.Cast<object>().FirstOrDefault()?.GetType().GetProperty(column.FieldName ?? string.Empty)?.PropertyType;
+				var binding = new Binding("Data." + column.FieldName) { Mode = BindingMode.OneWay };
 				FrameworkElementFactory value;
 				if (valueType == typeof(bool) || valueType == typeof(bool?))
 				{
 					value = new FrameworkElementFactory(typeof(CheckBox));
-					value.SetBinding(ToggleButtonIsChecked, new Binding("Content." + column.FieldName));
+					value.SetBinding(ToggleButtonIsChecked, binding);
 					value.SetValue(FrameworkElement.TagProperty, column);
+					value.SetValue(IsEnabledProperty, column.AllowEditing != DefaultBoolean.False);
 					value.AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(CheckBox_PreviewMouseLeftButtonDown));
-					value.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(CheckBox_Click));
 				}
 				else
 				{
+					if (column.EditSettings?.DisplayFormat != null)
+					{
+						binding.StringFormat = "{0:" + column.EditSettings.DisplayFormat + "}";
+					}
+
 					value = new FrameworkElementFactory(typeof(TextBlock));
-					value.SetBinding(TextBlock.TextProperty, new Binding("Content." + column.FieldName));
+					value.SetBinding(TextBlock.TextProperty, binding);
 				}
 
-				cell.AppendChild(value);
+				var editor = new FrameworkElementFactory(typeof(LightweightCellEditor));
+				if (column.CellStyle != null)
+				{
+					editor.SetValue(StyleProperty, column.CellStyle);
+				}
+
+				editor.AppendChild(value);
+				cell.AppendChild(editor);
 				gridColumn.CellTemplate = new DataTemplate { VisualTree = cell };
 				gridView.Columns.Add(gridColumn);
 			}
@@ -432,19 +676,21 @@ namespace DevExpress.Xpf.Grid
 
 		private static readonly DependencyProperty ToggleButtonIsChecked = System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty;
 
-		/// <summary>Selects the row and raises CellValueChanging before the check box changes the value.</summary>
+		/// <summary>
+		/// A click on a check box is a cell edit: the row is selected, CellValueChanging is raised with the new value,
+		/// the value is posted (unless a handler already posted or hid the editor) and CellValueChanged is raised.
+		/// </summary>
 		private void CheckBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
+			e.Handled = true;
 			var checkBox = (CheckBox)sender;
 			var node = (TreeListNode)checkBox.DataContext;
+			var column = (TreeListColumn)checkBox.Tag;
 			DataControl.SelectedItem = node.Content;
-			RaiseEvent(new TreeListCellValueChangedEventArgs(CellValueChangingEvent, this, node, (TreeListColumn)checkBox.Tag, !(checkBox.IsChecked == true)));
-		}
-
-		private void CheckBox_Click(object sender, RoutedEventArgs e)
-		{
-			var checkBox = (CheckBox)sender;
-			RaiseEvent(new TreeListCellValueChangedEventArgs(CellValueChangedEvent, this, (TreeListNode)checkBox.DataContext, (TreeListColumn)checkBox.Tag, checkBox.IsChecked));
+			_pendingEdit = new TreeListCellValueChangedEventArgs(CellValueChangingEvent, this, node, column, !(checkBox.IsChecked == true));
+			RaiseEvent(_pendingEdit);
+			PostEditor();
+			RaiseEvent(new TreeListCellValueChangedEventArgs(CellValueChangedEvent, this, node, column, TreeListControl.GetPropertyValue(node.Content, column.FieldName)));
 		}
 	}
 }

@@ -151,7 +151,7 @@ namespace Obnodex.Results.Models
                     dt = new DataTrigger();
 
                     dt.Binding = new Binding($"Data.{boundItem[0]}.{"ActiveFieldType"}");
-                    dt.Value = FieldEnum.UvValue;
+                    dt.Value = FieldEnum.BeadCount;
                     dtSetterFont = new Setter(LightweightCellEditorBase.ForegroundProperty, System.Windows.Media.Brushes.Black);
                     dtSetterBackG = new Setter(LightweightCellEditor.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                     dt.Setters.Add(dtSetterFont);
@@ -175,7 +175,7 @@ namespace Obnodex.Results.Models
                     dt = new DataTrigger();
 
                     dt.Binding = new Binding($"Data.{boundItem[0]}.{"ActiveFieldType"}");
-                    dt.Value = FieldEnum.Fi;
+                    dt.Value = FieldEnum.Mfi;
                     dtSetterFont = new Setter(LightweightCellEditorBase.ForegroundProperty, System.Windows.Media.Brushes.Black);
                     dtSetterBackG = new Setter(LightweightCellEditor.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                     dt.Setters.Add(dtSetterFont);
@@ -186,7 +186,7 @@ namespace Obnodex.Results.Models
                     dt = new DataTrigger();
 
                     dt.Binding = new Binding($"Data.{boundItem[0]}.{"ActiveFieldType"}");
-                    dt.Value = FieldEnum.Extremum;
+                    dt.Value = FieldEnum.NetMfi;
                     dtSetterFont = new Setter(LightweightCellEditorBase.ForegroundProperty, System.Windows.Media.Brushes.Black);
                     dtSetterBackG = new Setter(LightweightCellEditor.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                     dt.Setters.Add(dtSetterFont);
@@ -197,7 +197,7 @@ namespace Obnodex.Results.Models
                     dt = new DataTrigger();
 
                     dt.Binding = new Binding($"Data.{boundItem[0]}.{"ActiveFieldType"}");
-                    dt.Value = FieldEnum.MineralizationSdAbove10Percent;
+                    dt.Value = FieldEnum.MfiCvPercent;
                     dtSetterFont = new Setter(LightweightCellEditorBase.ForegroundProperty, System.Windows.Media.Brushes.Black);
                     dtSetterBackG = new Setter(LightweightCellEditor.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                     dt.Setters.Add(dtSetterFont);
@@ -208,7 +208,7 @@ namespace Obnodex.Results.Models
                     dt = new DataTrigger();
 
                     dt.Binding = new Binding($"Data.{boundItem[0]}.{"ActiveFieldType"}");
-                    dt.Value = FieldEnum.DilutionNotISpecifiedSdAbove10Percent;
+                    dt.Value = FieldEnum.ExpectedConcentration;
                     dtSetterFont = new Setter(LightweightCellEditorBase.ForegroundProperty, System.Windows.Media.Brushes.Black);
                     dtSetterBackG = new Setter(LightweightCellEditor.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                     dt.Setters.Add(dtSetterFont);
@@ -219,7 +219,7 @@ namespace Obnodex.Results.Models
                     dt = new DataTrigger();
 
                     dt.Binding = new Binding($"Data.{boundItem[0]}.{"ActiveFieldType"}");
-                    dt.Value = FieldEnum.DilutionIsTooSmallCV20To30Percent;
+                    dt.Value = FieldEnum.DilutionFactor;
                     dtSetterFont = new Setter(LightweightCellEditorBase.ForegroundProperty, System.Windows.Media.Brushes.Black);
                     dtSetterBackG = new Setter(LightweightCellEditor.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                     dt.Setters.Add(dtSetterFont);
@@ -230,7 +230,7 @@ namespace Obnodex.Results.Models
                     dt = new DataTrigger();
 
                     dt.Binding = new Binding($"Data.{boundItem[0]}.{"ActiveFieldType"}");
-                    dt.Value = FieldEnum.DilutionIsTooLargeCv30AndMore;
+                    dt.Value = FieldEnum.Included;
                     dtSetterFont = new Setter(LightweightCellEditorBase.ForegroundProperty, System.Windows.Media.Brushes.Black);
                     dtSetterBackG = new Setter(LightweightCellEditor.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                     dt.Setters.Add(dtSetterFont);

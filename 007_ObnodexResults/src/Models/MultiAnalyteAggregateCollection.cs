@@ -147,7 +147,7 @@ namespace Obnodex.Results.Models
 				foreach (var replicate in _allReplicates)
 				{
 					replicate.UpdateIncludedFromAnalytePoints(_allAnalytes);
-					if (replicate.SampleUse != SampleUseEnum.NONE)
+					if (replicate.SampleUse != SampleUseEnum.None)
 					{
 						FindAggregateByReference(replicate).UpdateIncludedAndCountFromReplicates();
 					}
@@ -168,7 +168,7 @@ namespace Obnodex.Results.Models
 			else if (e.PropertyName == "SampleName")
 			{
 				var replicate = sender as MultiAnalytePoint;
-				if (replicate.SampleUse != SampleUseEnum.NONE)
+				if (replicate.SampleUse != SampleUseEnum.None)
 				{
 					FindAggregateByReference(replicate).UpdateSampleNameFromReplicates();
 				}
@@ -178,7 +178,7 @@ namespace Obnodex.Results.Models
 				var replicate = sender as MultiAnalytePoint;
 				// Unlike SampleUse, a GroupNumber change on a NONE replicate is ignored, since it
 				// belongs to no aggregate and still would not after the move.
-				if (replicate.SampleUse != SampleUseEnum.NONE)
+				if (replicate.SampleUse != SampleUseEnum.None)
 				{
 					this.ReAggregateReplicate(replicate);
 				}
@@ -368,7 +368,7 @@ namespace Obnodex.Results.Models
 					aggy.UpdateFromReplicates();
 				}
 			}
-			if (replicate.SampleUse != SampleUseEnum.NONE)
+			if (replicate.SampleUse != SampleUseEnum.None)
 			{
 				var add = AddReplicate(replicate);
 				add.IsAggregate = true;
@@ -434,36 +434,36 @@ namespace Obnodex.Results.Models
 		{
 			foreach (var a in this)
 			{
-				if (replicate.SampleUse == SampleUseEnum.STANDARD)
+				if (replicate.SampleUse == SampleUseEnum.Standard)
 				{
-					if (a.SampleUse == SampleUseEnum.STANDARD &&
+					if (a.SampleUse == SampleUseEnum.Standard &&
 						a.GroupNumber == replicate.GroupNumber &&
 						a.AssaySet == replicate.AssaySet)
 					{
 						return a;
 					}
 				}
-				else if (replicate.SampleUse == SampleUseEnum.CONTROL)
+				else if (replicate.SampleUse == SampleUseEnum.Control)
 				{
-					if (a.SampleUse == SampleUseEnum.CONTROL &&
+					if (a.SampleUse == SampleUseEnum.Control &&
 						a.GroupNumber == replicate.GroupNumber &&
 						a.AssaySet == replicate.AssaySet)
 					{
 						return a;
 					}
 				}
-				else if (replicate.SampleUse == SampleUseEnum.UNKNOWN)
+				else if (replicate.SampleUse == SampleUseEnum.Unknown)
 				{
-					if (a.SampleUse == SampleUseEnum.UNKNOWN &&
+					if (a.SampleUse == SampleUseEnum.Unknown &&
 						a.GroupNumber == replicate.GroupNumber &&
 						a.AssaySet == replicate.AssaySet)
 					{
 						return a;
 					}
 				}
-				else if (replicate.SampleUse == SampleUseEnum.BLANK)
+				else if (replicate.SampleUse == SampleUseEnum.Blank)
 				{
-					if (a.SampleUse == SampleUseEnum.BLANK &&
+					if (a.SampleUse == SampleUseEnum.Blank &&
 						a.AssaySet == replicate.AssaySet)
 					{
 						return a;
@@ -480,7 +480,7 @@ namespace Obnodex.Results.Models
 		{
 			MultiAnalytePoint aggy = null;
 			
-			if (replicate.SampleUse != SampleUseEnum.NONE)
+			if (replicate.SampleUse != SampleUseEnum.None)
 			{
 				aggy = FindAggregateByValue(replicate);
 				if (aggy == null)

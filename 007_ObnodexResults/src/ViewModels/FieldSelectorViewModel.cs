@@ -25,16 +25,17 @@ namespace Obnodex.Results.ViewModels
 
             // The order added here is the order offered to the user.
             _fields = new ObservableCollection<FieldEnum>();
-            _fields.Add(FieldEnum.ObsConc);
-            _fields.Add(FieldEnum.CalcConc);
-            _fields.Add(FieldEnum.OD);        
-            _fields.Add(FieldEnum.Recovery);
-            _fields.Add(FieldEnum.ObsDilCorrConc);
-            _fields.Add(FieldEnum.MeanConc);
-            _fields.Add(FieldEnum.MeanDilCorrConc);
-            _fields.Add(FieldEnum.CV);
-            _fields.Add(FieldEnum.CVDilCorr );
-            _fields.Add(FieldEnum.IsExc);
+            _fields.Add(FieldEnum.Concentration);
+            _fields.Add(FieldEnum.ExpectedConcentration);
+            _fields.Add(FieldEnum.Mfi);        
+            _fields.Add(FieldEnum.RecoveryPercent);
+            _fields.Add(FieldEnum.DilutionFactor);
+            _fields.Add(FieldEnum.NetMfi);
+            _fields.Add(FieldEnum.ConcentrationStatus);
+            _fields.Add(FieldEnum.ConcentrationCvPercent);
+            _fields.Add(FieldEnum.MfiCvPercent );
+            _fields.Add(FieldEnum.Included);
+            _fields.Add(FieldEnum.BeadCount);
 
             // Starts with no selection, so columns keep their format and points get None until a
             // field is picked.
@@ -159,27 +160,27 @@ namespace Obnodex.Results.ViewModels
 
                             // IsExc shows whole numbers; ObsConc and OD one decimal; everything
                             // else, named or not, two decimals, so a value 12.345 shows as 12.35.
-                            if (selectedField.Value == FieldEnum.IsExc)
+                            if (selectedField.Value == FieldEnum.Included)
                             {
                                 colInfo.DisplayFormat = "0";
                             }
                             else
-                            if (selectedField.Value == FieldEnum.MeanDilCorrConc)
+                            if (selectedField.Value == FieldEnum.ConcentrationStatus)
                             {
                                 colInfo.DisplayFormat = "0.00";
                             }
                             else
-                            if (selectedField.Value == FieldEnum.Recovery)
+                            if (selectedField.Value == FieldEnum.RecoveryPercent)
                             {
                                 colInfo.DisplayFormat = "0.00";
                             }
                             else
-                            if (selectedField.Value == FieldEnum.ObsConc)
+                            if (selectedField.Value == FieldEnum.Concentration)
                             {
                                 colInfo.DisplayFormat = "0.0";
                             }
                             else
-                            if (selectedField.Value == FieldEnum.OD)
+                            if (selectedField.Value == FieldEnum.Mfi)
                             {
                                 colInfo.DisplayFormat = "0.0";
                             }

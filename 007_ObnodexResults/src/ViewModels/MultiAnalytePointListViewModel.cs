@@ -381,7 +381,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
                     int c = (int)curveModel.ConcentrationCvLimit;
                     // The limit's integer value is the CV percent threshold. None always passes,
                     // and a CV equal to the limit counts as in range.
-                    ap.ConcCVInRange = curveModel.ConcentrationCvLimit == ConcentrationCvLimitEnum.None ? true : !(ap.ConcentrationCvPercent > c);
+                    ap.ConcCVInRange = curveModel.ConcentrationCvLimit == ConcentrationCvLimitEnum.none ? true : !(ap.ConcentrationCvPercent > c);
 
                     // With a RecoveryRange value of 20, the band is 80 to 120 percent, inclusive
                     // at both ends.
@@ -438,7 +438,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
                 // all analytes after the loop, and only for unknown and standard samples.
                 this.UpdateIncludedOnMultiAnalytePointReplicate(item, value, false);
             }
-            if (map.SampleUse == SampleUseEnum.UnknownSample || map.SampleUse == SampleUseEnum.StandardSample)
+            if (map.SampleUse == SampleUseEnum.Unknown || map.SampleUse == SampleUseEnum.Standard)
             {
                 foreach (AnalyteModel a in Analytes)
                 {
@@ -504,11 +504,11 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
         // Toggle value
         map.AnalytePoints[index].Included = map.AnalytePoints[index].Included.HasValue ? !map.AnalytePoints[index].Included.Value : true;
 
-        if (map.SampleUse == SampleUseEnum.UnknownSample || map.SampleUse == SampleUseEnum.StandardSample)
+        if (map.SampleUse == SampleUseEnum.Unknown || map.SampleUse == SampleUseEnum.Standard)
         {
             AnalyteModel analyte = Analytes[index];
             // Standard samples also affect the background, so that has to be recalculated as well.
-            if (map.SampleUse == SampleUseEnum.StandardSample)
+            if (map.SampleUse == SampleUseEnum.Standard)
             {
                 analyte.NeedsBackgroundCalculation = true;
             }
@@ -525,12 +525,12 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
         {
             // Only unknown and standard samples affect calculations, and an analyte is flagged
             // only if its value actually changes. A null Included counts as a change.
-            if (map.SampleUse == SampleUseEnum.UnknownSample || map.SampleUse == SampleUseEnum.StandardSample)
+            if (map.SampleUse == SampleUseEnum.Unknown || map.SampleUse == SampleUseEnum.Standard)
             {
                 if (ap.Included != newValue)
                 {
                     AnalyteModel analyte = Analytes[analyteIndex];
-                    if (map.SampleUse == SampleUseEnum.StandardSample)
+                    if (map.SampleUse == SampleUseEnum.Standard)
                     {
                         analyte.NeedsBackgroundCalculation = true;
                     }
@@ -546,7 +546,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
 
         if (performCalculations)
         {
-            if (map.SampleUse == SampleUseEnum.UnknownSample || map.SampleUse == SampleUseEnum.StandardSample)
+            if (map.SampleUse == SampleUseEnum.Unknown || map.SampleUse == SampleUseEnum.Standard)
             {
                 foreach (AnalyteModel a in Analytes)
                 {
@@ -564,7 +564,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
         
         if (e.PropertyName == "AnalyteName")
         {
-            AnalyteModel changedAnalyte = sender as AnalyteModel;
+            AnalyteModel changedAnalyte = this.Analytes[((ItemPropertyChangedEventArgs)e).CollectionIndex];
             ColumnInfo columnInfo = this.FindColumn(changedAnalyte);
             if (columnInfo != null)
             {
@@ -580,7 +580,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
         }
         else if (e.PropertyName == "Included")
         {
-            AnalyteModel changedAnalyte = sender as AnalyteModel;
+            AnalyteModel changedAnalyte = this.Analytes[((ItemPropertyChangedEventArgs)e).CollectionIndex];
             ColumnInfo columnInfo = this.FindColumn(changedAnalyte);
             if (columnInfo != null)
             {
@@ -589,7 +589,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
         }
         else if (e.PropertyName == "DisplayIndex")
         {
-            AnalyteModel changedAnalyte = sender as AnalyteModel;
+            AnalyteModel changedAnalyte = this.Analytes[((ItemPropertyChangedEventArgs)e).CollectionIndex];
             ColumnInfo columnInfo = this.FindColumn(changedAnalyte);
             if (columnInfo != null)
             {
@@ -598,7 +598,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
         }
         else if (e.PropertyName == "BeadRegionId")
         {
-            AnalyteModel changedAnalyte = sender as AnalyteModel;
+            AnalyteModel changedAnalyte = this.Analytes[((ItemPropertyChangedEventArgs)e).CollectionIndex];
             ColumnInfo columnInfo = this.FindColumn(changedAnalyte);
             if (columnInfo != null)
             {

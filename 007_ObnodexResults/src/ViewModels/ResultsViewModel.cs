@@ -252,7 +252,7 @@ namespace Obnodex.Results.ViewModels
             {
                 foreach (AnalyteModel analyte in Analytes)
                 {
-                    analyte.PerformCalculations(suppressExceptions: true);
+                    analyte.PerformCalculations(updatePoints: true);
                 }
             }
         }
@@ -501,7 +501,7 @@ namespace Obnodex.Results.ViewModels
                                 // Only standard-curve and background points feed the calculations,
                                 // so only their exclusions trigger a recalculation. Background
                                 // points also flag the background step.
-                                if (rSnapshot.SampleUse == SampleUseEnum.StandardCurve || rSnapshot.SampleUse == SampleUseEnum.Background)
+                                if (rSnapshot.SampleUse == SampleUseEnum.Standard || rSnapshot.SampleUse == SampleUseEnum.Blank)
                                 {
                                     foreach (var index in affectedAnalytePointIndices)
                                     {
@@ -509,7 +509,7 @@ namespace Obnodex.Results.ViewModels
                                         // Analytes, so both lists must share the same order and
                                         // length.
                                         var analyte = Analytes[index];
-                                        if (rSnapshot.SampleUse == SampleUseEnum.Background)
+                                        if (rSnapshot.SampleUse == SampleUseEnum.Blank)
                                         {
                                             analyte.NeedsBackgroundCalculation = true;
                                         }
