@@ -27,6 +27,14 @@ namespace Obnodex.Core.DataClasses
             }
         }
 
+        public void ForEach(Action<T> action)
+        {
+            foreach (var item in this)
+            {
+                action(item);
+            }
+        }
+
         protected override void InsertItem(int index, T item)
         {
             base.InsertItem(index, item);
