@@ -1,8 +1,10 @@
 // Stand-in for the DevExpress MVVM library (DevExpress.Mvvm, DevExpress.Mvvm.UI, DevExpress.Mvvm.UI.Interactivity),
 // which no package registry here serves. It holds only the members this program's code and XAML use: behaviours
-// attached through Interaction.Behaviors and EventToCommand, which runs a command when an element's event fires.
+// attached through Interaction.Behaviors (handed to the Microsoft.Xaml.Behaviors stand-in) and EventToCommand, which
+// runs a command when an element's event fires.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
@@ -22,104 +24,26 @@ namespace DevExpress.Mvvm.Native
 				action(item);
 			}
 		}
+
+		public static ObservableCollection<T> ToObservableCollection<T>(this IEnumerable<T> source)
+		{
+			return new ObservableCollection<T>(source);
+		}
 	}
 }
 
 namespace DevExpress.Mvvm.UI.Interactivity
 {
-	/// <summary>
-	/// A behaviour is a Freezable, so bindings inside it see the DataContext of the element that holds it.
-	/// </summary>
-	public abstract class Behavior : Freezable
+	/// <summary>The behaviours of the Microsoft.Xaml.Behaviors stand-in, under this library's names.</summary>
+	public abstract class Behavior<T> : Microsoft.Xaml.Behaviors.Behavior<T> where T : DependencyObject
 	{
-		public DependencyObject AssociatedObject { get; private set; }
-
-		internal void Attach(DependencyObject associatedObject)
-		{
-			AssociatedObject = associatedObject;
-			OnAttached();
-		}
-
-		internal void Detach()
-		{
-			OnDetaching();
-			AssociatedObject = null;
-		}
-
-		protected virtual void OnAttached()
-		{
-		}
-
-		protected virtual void OnDetaching()
-		{
-		}
-
-		protected override Freezable CreateInstanceCore()
-		{
-			return (Freezable)Activator.CreateInstance(GetType());
-		}
-	}
-
-	public abstract class Behavior<T> : Behavior where T : DependencyObject
-	{
-		public new T AssociatedObject
-		{
-			get { return (T)base.AssociatedObject; }
-		}
-	}
-
-	/// <summary>
-	/// Attaches each behaviour added to it to its owner and detaches each one removed.
-	/// </summary>
-	public class BehaviorCollection : FreezableCollection<Behavior>
-	{
-		private readonly List<Behavior> _attached = new List<Behavior>();
-
-		internal BehaviorCollection(DependencyObject owner)
-		{
-			((System.Collections.Specialized.INotifyCollectionChanged)this).CollectionChanged += (s, e) =>
-			{
-				foreach (Behavior behavior in _attached.ToArray())
-				{
-					if (!Contains(behavior))
-					{
-						behavior.Detach();
-						_attached.Remove(behavior);
-					}
-				}
-
-				foreach (Behavior behavior in this)
-				{
-					if (!_attached.Contains(behavior))
-					{
-						_attached.Add(behavior);
-						behavior.Attach(owner);
-					}
-				}
-			};
-		}
-
-		protected override Freezable CreateInstanceCore()
-		{
-			return new BehaviorCollection(null);
-		}
 	}
 
 	public static class Interaction
 	{
-		private static readonly DependencyProperty BehaviorsProperty =
-			DependencyProperty.RegisterAttached("BehaviorsInternal", typeof(BehaviorCollection), typeof(Interaction));
-
-		public static BehaviorCollection GetBehaviors(DependencyObject obj)
+		public static Microsoft.Xaml.Behaviors.BehaviorCollection GetBehaviors(DependencyObject obj)
 		{
-			var behaviors = (BehaviorCollection)obj.GetValue(BehaviorsProperty);
-			if (behaviors == null)
-			{
-				behaviors = new BehaviorCollection(obj);
-				obj.SetValue(BehaviorsProperty, behaviors);
-			}
-
-			return behaviors;
+			return Microsoft.Xaml.Behaviors.Interaction.GetBehaviors(obj);
 		}
 	}
 }

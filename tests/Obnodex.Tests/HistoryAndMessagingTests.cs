@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Obnodex.Core;
 using Obnodex.Core.DataClasses;
 using Obnodex.Core.Messenger;
 using Obnodex.Core.Stores;
@@ -107,13 +108,13 @@ namespace Obnodex.Tests
         {
             object oneShotReply = null;
             MessageStore request = null;
-            // Subscribed before the store exists, as MainWindowViewModel.Closing does; it removes
-            // itself while the reply is being handed out.
+            // Subscribed before the store exists, as MainWindowViewModel.Closing does, under the file
+            // of its call site; it removes itself while the reply is being handed out.
             MessengerService.Instance.Subscribe("MainMessageServiceResponse", reply =>
             {
                 oneShotReply = reply;
                 MessengerService.Instance.Unsubscribe("MainMessageServiceResponse");
-            });
+            }, LoggerExtensions.ThisCallSite(null, 0).file);
             MessengerService.Instance.Subscribe("MainMessageServiceRequest", store => request = (MessageStore)store);
 
             var dialog = ShowDialog();
@@ -126,6 +127,8 @@ namespace Obnodex.Tests
 
             Assert.True(dialog.IsCompletedSuccessfully);
             Assert.Equal(true, MessageStore.Instance.Response);
+            Assert.Equal(true, oneShotReply);
+            MessengerService.Instance.NotifyColleagues("MainMessageServiceResponse", false);
             Assert.Equal(true, oneShotReply);
             Assert.Equal(MessageType.Confirmation, request.CurrentMessageType);
 

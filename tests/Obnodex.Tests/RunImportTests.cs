@@ -131,6 +131,39 @@ namespace Obnodex.Tests
             Assert.True(curve.RSquared > 0.999);
         }
 
+        [Fact]
+        public void StandardsDivisorIsTheCommonDilutionOfTheAssaySetsStandards()
+        {
+            var runData = new RunData(LuminexDataFileService.Create(SamplePath));
+
+            // 10000, 3333.33 ... 13.72: a threefold series, highest concentration in group 1.
+            AnalyteModelHelper.CalculateInitialStandardsDivisorAndDirection(runData.Analytes, 1, out var divisor, out var down);
+            Assert.Equal(3, divisor);
+            Assert.False(down);
+
+            // No standards in assay set 2.
+            AnalyteModelHelper.CalculateInitialStandardsDivisorAndDirection(runData.Analytes, 2, out divisor, out down);
+            Assert.Null(divisor);
+
+            // Concentrations rising with the group number seed the division from the last group.
+            var rising = new AnalyteModel();
+            foreach (var (group, concentration) in new[] { (1, 12.5), (2, 25.0), (3, 50.0) })
+            {
+                rising.Points.Add(new AnalytePoint { SampleUse = SampleUseEnum.Standard, AssaySet = 1, GroupNumber = group, ExpectedConcentration = concentration });
+            }
+            AnalyteModelHelper.CalculateInitialStandardsDivisorAndDirection(new[] { rising }, 1, out divisor, out down);
+            Assert.Equal(2, divisor);
+            Assert.True(down);
+
+            // One standard off the series leaves no common divisor.
+            foreach (var point in runData.Analytes[1].Points.Where(p => p.SampleName == "Standard4"))
+            {
+                point.ExpectedConcentration = 500;
+            }
+            AnalyteModelHelper.CalculateInitialStandardsDivisorAndDirection(runData.Analytes, 1, out divisor, out down);
+            Assert.Null(divisor);
+        }
+
         private static void AssertConcentration(AnalyteModel analyte, string sample, double expected)
         {
             foreach (var point in analyte.Points.Where(p => p.SampleName == sample))

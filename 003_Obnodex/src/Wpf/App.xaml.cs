@@ -166,7 +166,7 @@ namespace Obnodex.Wpf
             License.Instance.ConfigureInstance(appDataPath, ProductName.Obnodex, versionInfo);
 
             //License Check
-            var licenseStatus = LicenseStatus.Invalid;
+            var licenseStatus = LicenseStatus.InvalidLicense;
             try
             {
                 // Any exception leaves the status Invalid, so a failing check leads to the
@@ -179,7 +179,7 @@ namespace Obnodex.Wpf
             }
 
             //If application completed successfully return
-            if (licenseStatus == LicenseStatus.Completed)
+            if (licenseStatus == LicenseStatus.ValidLicense)
                 return true;
 
             //Check Failed. Show Registration UI. Application will close if registration failed. 

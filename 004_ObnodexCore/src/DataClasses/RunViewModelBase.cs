@@ -116,12 +116,12 @@ namespace Obnodex.Core.DataClasses
 
         /// <summary>
         /// Records a state that undoes the change about to be made. The data views push full
-        /// snapshots with retainUndoHistory set: a snapshot can be applied after any later change,
+        /// snapshots with doCommand set: a snapshot can be applied after any later change,
         /// so the redo history is kept. The run menu pushes relative view changes (toggles, opened
         /// or closed views) without it: those only reverse in the order they were made, so a new
         /// one clears the redo history.
         /// </summary>
-        public void UndoStackPush(object state, bool retainUndoHistory = false)
+        public void UndoStackPush(object state, bool doCommand = false)
         {
             if (UndoRedoHistoryPause || state == null)
             {
@@ -129,7 +129,7 @@ namespace Obnodex.Core.DataClasses
             }
 
             _undoStack.Add(state);
-            if (!retainUndoHistory)
+            if (!doCommand)
             {
                 _redoStack.Clear();
             }

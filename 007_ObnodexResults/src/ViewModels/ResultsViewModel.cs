@@ -273,7 +273,7 @@ namespace Obnodex.Results.ViewModels
                 {
                     var resultsModel = JsonConvert.DeserializeObject<ResultsHistoryModel>(snapshot.ElementAt(0));
                     var changingState = Tuple.Create(RunName, (object)resultsModel);
-                    UndoStackPush(changingState, retainUndoHistory: true);
+                    UndoStackPush(changingState, true);
                 }
             }
         }
@@ -311,7 +311,7 @@ namespace Obnodex.Results.ViewModels
                     FieldSelector = selectedField.Value
                 };
                 var changingState = Tuple.Create(RunName, (object)resultsModel);
-                UndoStackPush(changingState, retainUndoHistory: true);
+                UndoStackPush(changingState, true);
 
                 Trace.WriteLine("Changing In FieldSelectorViewModel-" + Enum.GetName(selectedField.Value) + ": " + e.PropertyName);
             }
@@ -338,7 +338,7 @@ namespace Obnodex.Results.ViewModels
                     var resultsModel = new ResultsHistoryModel(collapsedRows);
                     resultsModel.HistoryType = ResultsHistoryModel.ResultsHistoryModelType.Expanded;
                     var snapshot = Tuple.Create(RunName, (object)resultsModel);
-                    UndoStackPush(snapshot, retainUndoHistory: true);
+                    UndoStackPush(snapshot, true);
                 }
             }
             else
@@ -349,7 +349,7 @@ namespace Obnodex.Results.ViewModels
                     var resultsModel = new ResultsHistoryModel(expandedRows);
                     resultsModel.HistoryType = ResultsHistoryModel.ResultsHistoryModelType.Expanded;
                     var snapshot = Tuple.Create(RunName, (object)resultsModel);
-                    UndoStackPush(snapshot, retainUndoHistory: true);
+                    UndoStackPush(snapshot, true);
                 }
             }
 
@@ -368,7 +368,7 @@ namespace Obnodex.Results.ViewModels
                 {
                     var resultsModel = JsonConvert.DeserializeObject<ResultsHistoryModel>(snapshot.ElementAt(0));
                     var changingState = Tuple.Create(RunName, (object)resultsModel);
-                    UndoStackPush(changingState, retainUndoHistory: true);
+                    UndoStackPush(changingState, true);
 
                 }
             }
@@ -379,7 +379,7 @@ namespace Obnodex.Results.ViewModels
                 var resultsModel = new ResultsHistoryModel() { HistoryType = ResultsHistoryModel.ResultsHistoryModelType.MultiAnalyteIncluded };
                 resultsModel.AddRange(MultiAnalytePointListViewModel.AggregatePoints.ToList());
                 var changingState = Tuple.Create(RunName, (object)resultsModel);
-                UndoStackPush(changingState, retainUndoHistory: true);
+                UndoStackPush(changingState, true);
             }
         }
 

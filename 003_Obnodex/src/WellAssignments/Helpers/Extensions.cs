@@ -5,14 +5,14 @@ using System.Windows.Media;
 
 namespace Obnodex.WellAssignments.Helpers
 {
-    public class Extensions
+    public static class Extensions
     {
         /// <summary>
         /// Depth-first search for the first element whose runtime type is exactly targetType (a
         /// subclass does not match) and whose Name equals ControlName. Returns null if there is
         /// none. targetType must be castable to T.
         /// </summary>
-        public static T FindControl<T>(UIElement parent, System.Type targetType, string ControlName = "") where T : FrameworkElement
+        public static T FindControl<T>(this UIElement parent, System.Type targetType, string ControlName = "") where T : FrameworkElement
         {
             if (parent == null)
             {
@@ -40,7 +40,7 @@ namespace Obnodex.WellAssignments.Helpers
         /// Lazy depth-first walk that yields every descendant of type T, each parent before its own
         /// children.
         /// </summary>
-        public static IEnumerable<T> FindVisualChildren<T>(DependencyObject depObj)
+        public static IEnumerable<T> FindVisualChildren<T>(this DependencyObject depObj)
         where T : DependencyObject
         {
             if (depObj == null) yield return default;
@@ -64,7 +64,7 @@ namespace Obnodex.WellAssignments.Helpers
         /// Walks up the visual tree and returns the nearest ancestor of type T, never the child
         /// itself. Returns null once the root is passed.
         /// </summary>
-        public static T FindParent<T>(DependencyObject child) where T : DependencyObject
+        public static T FindParent<T>(this DependencyObject child) where T : DependencyObject
         {
             DependencyObject parentDependencyObject = VisualTreeHelper.GetParent(child);
             if (parentDependencyObject == null) return null;

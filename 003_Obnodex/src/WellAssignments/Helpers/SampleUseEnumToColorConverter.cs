@@ -19,15 +19,15 @@ namespace Obnodex.WellAssignments.Helpers
                 Core.DataClasses.SampleUseEnum sampleUse = (Core.DataClasses.SampleUseEnum)value;
                 switch (sampleUse)
                 {
-                    case Core.DataClasses.SampleUseEnum.unassigned:
+                    case Core.DataClasses.SampleUseEnum.None:
                         return new SolidColorBrush(Colors.White);
-                    case Core.DataClasses.SampleUseEnum.standard:
+                    case Core.DataClasses.SampleUseEnum.Standard:
                         return new BrushConverter().ConvertFrom("#003366");
-                    case Core.DataClasses.SampleUseEnum.qC:
+                    case Core.DataClasses.SampleUseEnum.Control:
                         return new BrushConverter().ConvertFrom("#FF8022");
-                    case Core.DataClasses.SampleUseEnum.unknown:
+                    case Core.DataClasses.SampleUseEnum.Unknown:
                         return new BrushConverter().ConvertFrom("#999999");
-                    case Core.DataClasses.SampleUseEnum.blank:
+                    case Core.DataClasses.SampleUseEnum.Blank:
                         return new BrushConverter().ConvertFrom("#00CCFF");
                     default:
                         return new SolidColorBrush(Colors.OrangeRed);

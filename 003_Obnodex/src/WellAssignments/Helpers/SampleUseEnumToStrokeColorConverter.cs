@@ -34,9 +34,6 @@ namespace Obnodex.WellAssignments.Helpers
                     case Obnodex.Core.DataClasses.SampleUseEnum.Blank:
                         return new BrushConverter().ConvertFrom("#999999") as SolidColorBrush;
 
-                    case Obnodex.Core.DataClasses.SampleUseEnum.Assay:
-                        return new BrushConverter().ConvertFrom("#00CCFF") as SolidColorBrush;
-
                     // Any role without a case here is drawn OrangeRed, so it is still visible.
                     default:
                         return new SolidColorBrush(Colors.OrangeRed);

@@ -18,6 +18,7 @@ using Obnodex.Core.LuminexCsv.Models;
 using Obnodex.Core.Messenger;
 using Obnodex.Core.Stores;
 using Obnodex.WellAssignments.Models;
+using AnalyteModel = Obnodex.Core.DataClasses.AnalyteModel;
 
 namespace Obnodex.WellAssignments.ViewModels
 {
@@ -571,7 +572,7 @@ namespace Obnodex.WellAssignments.ViewModels
                     if (_sampleSetList.Count < _MAX_ASSAYSET)
                         _sampleSetList.Add("New");
                     else
-                        MessageStore.Instance.SetCurrentMessage("Maximum assay set limit reached.", "", MessageType.OK, true, 5000);
+                        MessageStore.Instance.SetCurrentMessage("Maximum assay set limit reached.", "", MessageType.Notification, true, 5000);
 
                     assaySetToUse = newAssaySet;
                 }
@@ -797,7 +798,7 @@ namespace Obnodex.WellAssignments.ViewModels
                     if (wellsToPaste.Count - selectedWells.Count != 0)
                     {
                         var message = $"Paste Error: Copied Well Dimensions [{wellsToPaste.Count}] Don't Match Paste Well Dimensions [{selectedWells.Count}]";
-                        MessageStore.Instance.SetCurrentMessage(message, "", MessageType.OK, true, 5000);
+                        MessageStore.Instance.SetCurrentMessage(message, "", MessageType.Notification, true, 5000);
                     }
                     return;
                 }
@@ -906,7 +907,7 @@ namespace Obnodex.WellAssignments.ViewModels
                 MessageStore.Instance.SetCurrentMessage(
                 message: "Copy Error: Selected Cells Not Contiguous",
                 caption: "Well Assignments DataGrid Error",
-                type: MessageType.OK,
+                messageType: MessageType.Notification,
                 true,
                 2500);
                 return;
@@ -975,7 +976,7 @@ namespace Obnodex.WellAssignments.ViewModels
                 MessageStore.Instance.SetCurrentMessage(
                 message: "Paste Error: Selected Cells Not Contiguous",
                 caption: "Well Assignments DataGrid Error",
-                type: MessageType.OK,
+                messageType: MessageType.Notification,
                 true,
                 2500);
                 return;
@@ -1038,7 +1039,7 @@ namespace Obnodex.WellAssignments.ViewModels
                                 doubleDataCol.Add(null);
                             else
                             {
-                                MessageStore.Instance.SetCurrentMessage("Unexpected Data Format. Paste Operation Stopped!", null, MessageType.OK, true, 2500);
+                                MessageStore.Instance.SetCurrentMessage("Unexpected Data Format. Paste Operation Stopped!", null, MessageType.Notification, true, 2500);
                                 return;
                             }
                         }
@@ -1064,7 +1065,7 @@ namespace Obnodex.WellAssignments.ViewModels
                 MessageStore.Instance.SetCurrentMessage(
                     message: $"Paste Error: Copied Dimensions [Rows x Columns] [{numOfRowsInData}x{numOfColumnsInData}] Don't Match Paste Dimensions [{selRowCount}x{selColumnCount}]",
                     caption: null,
-                    type: MessageType.OK,
+                    messageType: MessageType.Notification,
                     true,
                     5000);
                 return;
@@ -1283,7 +1284,7 @@ namespace Obnodex.WellAssignments.ViewModels
             UndoRedoHistoryPause = true;
             foreach (var group in groups.Where(g => string.IsNullOrEmpty(g.GroupSampleName)))
             {
-                group.GroupSampleName = sampleuse == SampleUseEnum.Background ? $"Background0" : $"{group.SampleUse}{group.GroupNumber}";
+                group.GroupSampleName = sampleuse == SampleUseEnum.Blank ? $"Background0" : $"{group.SampleUse}{group.GroupNumber}";
             }
             UndoRedoHistoryPause = false;
             Task.Run(() => SetAnalyteExpectedConcentrationsAsync(groups));
@@ -1322,8 +1323,8 @@ namespace Obnodex.WellAssignments.ViewModels
         private void SetWellToBackground(object sender)
         {
             var selectedWells = Plates.SelectMany(sp => sp.WellRow).SelectMany(wr => wr.Wells).Where(w => w.IsSelected);
-            SetWell(SampleUseEnum.Background, selectedWells);
-            UpdateGroupNameAndDataGrid(SampleUseEnum.Background);
+            SetWell(SampleUseEnum.Blank, selectedWells);
+            UpdateGroupNameAndDataGrid(SampleUseEnum.Blank);
         }
 
         /// <summary>
@@ -1451,7 +1452,7 @@ namespace Obnodex.WellAssignments.ViewModels
                 else
                     editor.Text = null;
             }
-            else if (wgViewModel.SampleUse == SampleUseEnum.Background)
+            else if (wgViewModel.SampleUse == SampleUseEnum.Blank)
             {
                 editor.Text = null;
             }
@@ -1635,7 +1636,7 @@ namespace Obnodex.WellAssignments.ViewModels
             {
                 if (string.IsNullOrEmpty(wellGroup.GroupSampleName))
                 {
-                    if (wellGroup.SampleUse != SampleUseEnum.Background)
+                    if (wellGroup.SampleUse != SampleUseEnum.Blank)
                     {
                         wellGroup.GroupSampleName = $"{wellGroup.SampleUse}{wellGroup.GroupNumber}";
                     }
@@ -1668,7 +1669,7 @@ namespace Obnodex.WellAssignments.ViewModels
             if (!wellsAreAvailable)
             {
                 t += " At Least One Well Needs To Be Selected!";
-                MessageStore.Instance.SetCurrentMessage(t, "", MessageType.OK, true, 5000);
+                MessageStore.Instance.SetCurrentMessage(t, "", MessageType.Notification, true, 5000);
             }
             var condition = wellsAreAvailable;
             return condition;
@@ -2232,7 +2233,7 @@ namespace Obnodex.WellAssignments.ViewModels
                 MessageStore.Instance.SetCurrentMessage(
                     message: $"Copy Error: {e}",
                     caption: "",
-                    type: MessageType.OK,
+                    messageType: MessageType.Notification,
                     true,
                     5000
                 );
@@ -2615,7 +2616,7 @@ namespace Obnodex.WellAssignments.ViewModels
 
                 well.SampleUse = wellType;
 
-                if (wellType == SampleUseEnum.Background)
+                if (wellType == SampleUseEnum.Blank)
                 {
                     well.ReplicateGroupValue = 0;
                     well.AssaySet = Convert.ToInt32(SelectedSampleSet);
@@ -2737,7 +2738,7 @@ namespace Obnodex.WellAssignments.ViewModels
                 {
                     if (analytePoint.SampleUse != well.SampleUse)
                     {
-                        if (analytePoint.SampleUse == SampleUseEnum.Background || well.SampleUse == SampleUseEnum.Background)
+                        if (analytePoint.SampleUse == SampleUseEnum.Blank || well.SampleUse == SampleUseEnum.Blank)
                             wasABackgroundWell = true;
                         else if (analytePoint.SampleUse == SampleUseEnum.Standard || well.SampleUse == SampleUseEnum.Standard)
                             wasAnAssaySetWell = true;
@@ -2797,7 +2798,7 @@ namespace Obnodex.WellAssignments.ViewModels
                                 aPoint.DilutionFactor = assignmentGroup.DilutionFactor;
                                 aPoint.ExpectedConcentration = null;
                             }
-                            else if (aPoint.SampleUse == SampleUseEnum.Background)
+                            else if (aPoint.SampleUse == SampleUseEnum.Blank)
                             {
                                 aPoint.DilutionFactor = null;
                                 aPoint.ExpectedConcentration = null;
@@ -2823,7 +2824,7 @@ namespace Obnodex.WellAssignments.ViewModels
             var defaultUnits = analyte.CurveData.FirstOrDefault()?.Units;
             this.SampleSetListForGrid.ToList().ForEach(assayset => {
                 if (!analyte.CurveData.Any(cd => cd.AssaySet == assayset))
-                    analyte.CurveData.Add(new CurveModel() { AssaySet = assayset, CurveFit = Jaldevan.Core.Curve.CurveFitEnum.Linear, CurveWeighting = Jaldevan.Core.Curve.CurveWeightingEnum.Equal, ConcentrationCvLimit = Jaldevan.Core.Curve.ConcentrationCvLimitEnum.Twenty, RecoveryRange = Jaldevan.Core.Curve.RecoveryRangeEnum.Twenty, Units = defaultUnits });
+                    analyte.CurveData.Add(new CurveModel() { AssaySet = assayset, CurveFit = Jaldevan.Core.Curve.CurveFitEnum.FourPL, CurveWeighting = Jaldevan.Core.Curve.CurveWeightingEnum.None, ConcentrationCvLimit = Jaldevan.Core.Curve.ConcentrationCvLimitEnum.CV20, RecoveryRange = Jaldevan.Core.Curve.RecoveryRangeEnum.Twenty, Units = defaultUnits });
                 if (!analyte.GraphSettings.Any(gs => gs.AssaySet == assayset))
                     analyte.GraphSettings.Add(new GraphSetting() { AssaySet = assayset });
             });

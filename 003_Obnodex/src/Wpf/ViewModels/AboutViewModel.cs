@@ -115,14 +115,14 @@ namespace Obnodex.Wpf.ViewModels
         /// </summary>
         private void RefreshLicenseStrings()
         {
-            if (_licenseStatus == LicenseStatus.valid)
+            if (_licenseStatus == LicenseStatus.ValidLicense)
             {
-                if (_licenseType == LicenseType.Licensed)
+                if (_licenseType == LicenseType.Full)
                 {
                     LicenseStatusString = "Licensed";
                     TrialiLicenseExpirationDateString = "";
                 }
-                else if (_licenseType == LicenseType.Trial)
+                else if (_licenseType == LicenseType.Evaluation)
                 {
                     //Show trial expiration date
                     LicenseStatusString = "Trial";

@@ -8,6 +8,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using License = Jaldevan.Core.License.License;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -329,8 +330,8 @@ namespace Obnodex.Wpf.ViewModels
         }
         public bool LicenseNotFullAndValid(object obj)
         {
-                if (License.Instance.LicenseStatus == Jaldevan.Core.License.LicenseStatus.LicenseFoundAndValid &&
-                    License.Instance.LicenseType == LicenseType.FullLicense)
+                if (License.Instance.LicenseStatus == Jaldevan.Core.License.LicenseStatus.ValidLicense &&
+                    License.Instance.LicenseType == LicenseType.Full)
                 {
                     return false;
                 }
@@ -339,7 +340,7 @@ namespace Obnodex.Wpf.ViewModels
         }
         public bool LicenseTypeIsEvaluation(object obj)
         {
-            if(License.Instance.LicenseType == LicenseType.EvaluationLicense)
+            if(License.Instance.LicenseType == LicenseType.Evaluation)
             {
                 return true;
             }
@@ -354,7 +355,7 @@ namespace Obnodex.Wpf.ViewModels
 
         private void LicenseStatusUpdate()
         {
-            if (License.Instance.LicenseStatus == Jaldevan.Core.License.LicenseStatus.LicenseFoundAndValid)
+            if (License.Instance.LicenseStatus == Jaldevan.Core.License.LicenseStatus.ValidLicense)
             {
                 LicenseCheckSuccess = true;
             }
@@ -367,7 +368,7 @@ namespace Obnodex.Wpf.ViewModels
             var licType = License.Instance.LicenseType;
             ObnodexLicenseType = licType.ToString();
             
-            if (licType == LicenseType.EvaluationLicense)
+            if (licType == LicenseType.Evaluation)
             {
                 IsEvaluationLicense = true;
                 return;
@@ -404,7 +405,7 @@ namespace Obnodex.Wpf.ViewModels
                 {
                     var licInstallStatus = License.Instance.CheckUserFile(openFile[0],true);
 
-                    if (licInstallStatus == Jaldevan.Core.License.LicenseStatus.LicenseFoundAndValid)
+                    if (licInstallStatus == Jaldevan.Core.License.LicenseStatus.ValidLicense)
                     {
                         LicenseStatus = licInstallStatus.GetDescription();
                         LicenseStatusUpdate();
@@ -506,10 +507,10 @@ namespace Obnodex.Wpf.ViewModels
                     PurchaseOrderNumber = po
                 };
 
-                LicenseType licType = LicenseType.FullLicense;
+                LicenseType licType = LicenseType.Full;
                 if(IsEvaluationRequest)
                 {
-                    licType = LicenseType.EvaluationLicense;
+                    licType = LicenseType.Evaluation;
                 }
 
                 UserFileLicenseLocation = saveFile;
@@ -539,10 +540,10 @@ namespace Obnodex.Wpf.ViewModels
                     PurchaseOrderNumber = po
                 };
 
-                LicenseType licType = LicenseType.FullLicense;
+                LicenseType licType = LicenseType.Full;
                 if (IsEvaluationRequest)
                 {
-                    licType = LicenseType.EvaluationLicense;
+                    licType = LicenseType.Evaluation;
                 }
 
                 //setup temp

@@ -1,11 +1,10 @@
 using DevExpress.Mvvm;
 using Jaldevan.Core.License;
 using Obnodex.Core;
-using Obnodex.Core.Data;
+using LoggerExtensions = Obnodex.Core.LoggerExtensions;
 using Obnodex.Core.DataClasses;
 using Obnodex.Core.Messenger;
 using Obnodex.Core.Services;
-using Obnodex.Core.Validations;
 using Obnodex.Reporting;
 using Obnodex.Reporting.ViewModels;
 using Obnodex.Reporting.Views;
@@ -16,6 +15,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using License = Jaldevan.Core.License.License;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -211,10 +211,7 @@ namespace Obnodex.Wpf.ViewModels
 
         public bool IsRunMenuFocused
         {
-            get
-            {
-                return _isMainWindowFocused;
-            }
+            get => _isRunMenuFocused;
             set
             {
                 if (_isRunMenuFocused != value)
@@ -329,7 +326,7 @@ namespace Obnodex.Wpf.ViewModels
         }
 
 
-        public RunMenuViewModel RunMenu { get; set; } = new RunMenuViewModel();
+        public RunMenuViewModel RunMenu { get; set; }
 
         private ObservableCollection<MenuItemViewModel> _menuItems;
         public ObservableCollection<MenuItemViewModel> MenuItems
@@ -381,6 +378,9 @@ namespace Obnodex.Wpf.ViewModels
 
         public MainWindowViewModel() : base()
         {
+            // Made after the content list (a field initializer): both handle "RemoveRun", and the
+            // content list must read the run's children before the run menu clears them.
+            RunMenu = new RunMenuViewModel();
             RunMenu.PropertyChanged += RunMenu_PropertyChanged;
 
             CloseUserMessageCommand = new RelayCommand(CloseUserMessage);
@@ -416,9 +416,17 @@ namespace Obnodex.Wpf.ViewModels
             };
 
             // The File menu is kept at index 0 of MenuItems.
-            MenuItems = new ObservableCollection<MenuItemViewModel>(new List<MenuItemViewModel> { SaveMenuItems });
+            MenuItems = new ObservableCollection<MenuItemViewModel>(new List<MenuItemViewModel> { SaveMenuItems,
+                new MenuItemViewModel { Header = "_Help", SubItems = new ObservableCollection<MenuItemViewModel>(new List<MenuItemViewModel>
+                    {
+                        new MenuItemViewModel { Header = "User Guide", Icon = "📚",Command = UserGuideCommand },
+                        new MenuItemViewModel { Header = "Save Diagnostic", Icon = "🧰",Command = SaveDiagnosticInformationCommand },
+                        new MenuItemViewModel { Header = "About", Icon = "ℹ️", Command = AboutCommand },
+                    })
+                },
+            });
 
-            if (License.Instance.LicenseType == LicenseType.Trial)
+            if (License.Instance.LicenseType == LicenseType.Evaluation)
             {
                 DateTime expievedDate = License.Instance.TrialLicenseExpirationDate;
                 // The expiry date is compared against UTC now.
@@ -560,18 +568,18 @@ namespace Obnodex.Wpf.ViewModels
                     catch (Exception e)
                     {
                         Obnodex.Core.Logging.Logger.LogError("Failed to launch User Guide", e);
-                        MessageStore.Instance.SetCurrentMessage("Please ensure PDF reader installed and try again.", "Error Opening Obnodex User Guide!", MessageType.Dialog, true);
+                        MessageStore.Instance.SetCurrentMessage("Please ensure PDF reader installed and try again.", "Error Opening Obnodex User Guide!", MessageType.Error, true);
                     }
                 }
                 else
                 {
-                    MessageStore.Instance.SetCurrentMessage("User Guide Not Found! Please re-run Obnodex Launcher and Repair Installation.", "Error Opening Obnodex User Guide!", MessageType.Dialog, true);
+                    MessageStore.Instance.SetCurrentMessage("User Guide Not Found! Please re-run Obnodex Launcher and Repair Installation.", "Error Opening Obnodex User Guide!", MessageType.Error, true);
                     return;
                 }
             }
             else
             {
-                MessageStore.Instance.SetCurrentMessage("User Guide Not Found! Please re-run Obnodex Launcher and Repair Installation.", "Error Opening Obnodex User Guide!", MessageType.Dialog, true);
+                MessageStore.Instance.SetCurrentMessage("User Guide Not Found! Please re-run Obnodex Launcher and Repair Installation.", "Error Opening Obnodex User Guide!", MessageType.Error, true);
             }
         }
         private void About(object obj)
@@ -635,7 +643,7 @@ namespace Obnodex.Wpf.ViewModels
 
                 }, LoggerExtensions.ThisCallSite(null, 0).file);
 
-                await MessageStore.Instance.SetDialogMessage(unsavedRuns, "Unsaved Changes!", MessageType.DialogCancel);
+                await MessageStore.Instance.SetDialogMessage(unsavedRuns, "Unsaved Changes!", MessageType.Confirmation);
             }
             else
             {
@@ -667,7 +675,7 @@ namespace Obnodex.Wpf.ViewModels
             // A multiple-choice reply carries the typed response text. Every other type replies
             // with the command parameter, which the unsaved-changes handler in Closing casts to
             // bool.
-            if (MessageStore.Instance.CurrentMessageType == MessageType.MultipleChoice)
+            if (MessageStore.Instance.CurrentMessageType == MessageType.Input)
             {
                 MessengerService.Instance.NotifyColleagues("MainMessageServiceResponse", UserResponseText);
             }
@@ -854,7 +862,7 @@ namespace Obnodex.Wpf.ViewModels
                     Mouse.OverrideCursor = null;
 
                     await MessageStore.Instance.SetDialogMessage(e.Message, "Error Saving Diagnostics",
-                       MessageType.Dialog);
+                       MessageType.Error);
                     Obnodex.Core.Logging.Logger.LogError("Couldn't Save Diagnostics", e);
                 }
             }
@@ -1021,7 +1029,7 @@ namespace Obnodex.Wpf.ViewModels
                 catch (Exception e)
                 {
                     await MessageStore.Instance.SetDialogMessage(e.Message, "Error Exporting Report!",
-                        MessageType.Dialog);
+                        MessageType.Error);
                     Obnodex.Core.Logging.Logger.LogError("Error Generating Excel Report", e);
                 }
                 Mouse.OverrideCursor = null;
@@ -1120,19 +1128,19 @@ namespace Obnodex.Wpf.ViewModels
                         UserNotificationMessageText = store.CurrentMessage;
                         OpenUserNotification(store.AutoClose, store.AutoCloseLength);
                         break;
-                    case MessageType.Dialog:
+                    case MessageType.Error:
                         IsUserMessengerCancelVisible = false;
                         UserMessageText = store.CurrentMessage;
                         UserMessageCaption = store.CurrentCaption;
                         OpenUserMessage();
                         break;
-                    case MessageType.DialogCancel:
+                    case MessageType.Confirmation:
                         IsUserMessengerCancelVisible = true;
                         UserMessageText = store.CurrentMessage;
                         UserMessageCaption = store.CurrentCaption;
                         OpenUserMessage();
                         break;
-                    case MessageType.MultipleChoice:
+                    case MessageType.Input:
                         UserMessageText = store.CurrentMessage;
                         UserMessageCaption = store.CurrentCaption;
                         IsUserResponseVisible = true;

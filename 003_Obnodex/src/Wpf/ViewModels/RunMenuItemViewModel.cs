@@ -124,9 +124,10 @@ namespace Obnodex.Wpf.ViewModels
 
         /// <summary>
         /// Compares the serialized current Run against RunCompareState; true means no unsaved
-        /// changes.
+        /// changes. With flushAllChildren the children are flushed even when none is active, as
+        /// when the program closes.
         /// </summary>
-        public bool IsSavedStateEqual()
+        public bool IsSavedStateEqual(bool flushAllChildren = false)
         {
             //Before Comparing, each child ViewModel must be flushed if this call is for the single opened run
             var possiblySingleRunOpened =
@@ -134,7 +135,7 @@ namespace Obnodex.Wpf.ViewModels
 
             // Flushing happens only when an active child exists and its view is saveable;
             // otherwise the stored model is compared as it stands.
-            if (possiblySingleRunOpened?.RunItemViewModel is IChildrenSaveableViewModel)
+            if (flushAllChildren || possiblySingleRunOpened?.RunItemViewModel is IChildrenSaveableViewModel)
             {
                 FlushModelAndDetectSaveChanges();
             }

@@ -7,19 +7,8 @@ using Obnodex.Core.LuminexCsv.Models;
 using Obnodex.Core.Logging;
 using Obnodex.Core.Messenger;
 using Obnodex.Core.Stores;
-using Obnodex.Reporting.Model;
 using Obnodex.Wpf.Commands;
 using Obnodex.Wpf.Helpers;
-using Obnodex.Wpf.ViewModels.PanelViewModel;
-using Obnodex.Wpf.ViewModels.ResultsViewModel;
-using Obnodex.Wpf.ViewModels.RunInfoViewModel;
-using Obnodex.Wpf.ViewModels.Widgets;
-using Obnodex.Wpf.Views.RunViews;
-using Obnodex.Wpf.Views.RunViews.BioPlexResultsView;
-using Obnodex.Wpf.Views.RunViews.PanelView;
-using Obnodex.Wpf.Views.RunViews.ResultsView;
-using Obnodex.Wpf.Views.RunViews.RunInfoView;
-using Obnodex.Wpf.Views.Widgets;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,7 +19,6 @@ using System.Windows;
 using System.Windows.Input;
 using Jaldevan.Core.Data;
 using Jaldevan.Core.Wpf.Services;
-using NotifyPropertyChangedAttribute = Jaldevan.Core.Data.NotifyPropertyChangedAttribute;
 
 namespace Obnodex.Wpf.ViewModels
 {
