@@ -269,7 +269,7 @@ namespace Obnodex.Wpf.ViewModels
             }
         }
 
-        private bool IsUserResponseVisible
+        public bool IsUserResponseVisible
         {
             get
             {
