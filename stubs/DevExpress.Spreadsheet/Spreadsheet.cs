@@ -12,10 +12,6 @@ namespace DevExpress.Office
 {
 	public enum DocumentUnit
 	{
-		Document,
-		Inch,
-		Millimeter,
-		Centimeter,
 		Point,
 	}
 }
@@ -31,15 +27,12 @@ namespace DevExpress.Spreadsheet
 
 	public enum BorderLineStyle
 	{
-		None,
 		Thin,
-		Medium,
 		Thick,
 	}
 
 	public enum SpreadsheetHorizontalAlignment
 	{
-		General,
 		Left,
 		Center,
 		Right,
@@ -49,13 +42,11 @@ namespace DevExpress.Spreadsheet
 	{
 		Top,
 		Center,
-		Bottom,
 		Distributed,
 	}
 
 	public enum Placement
 	{
-		Move,
 		MoveAndSize,
 		FreeFloating,
 	}
@@ -118,18 +109,6 @@ namespace DevExpress.Spreadsheet
 		/// <summary>The sheet shown when the file is opened.</summary>
 		public Worksheet ActiveWorksheet
 		{
-			get
-			{
-				foreach (IXLWorksheet sheet in _workbook.Worksheets)
-				{
-					if (sheet.TabActive)
-					{
-						return new Worksheet(sheet);
-					}
-				}
-
-				return this[0];
-			}
 			set
 			{
 				foreach (IXLWorksheet sheet in _workbook.Worksheets)
@@ -295,13 +274,11 @@ namespace DevExpress.Spreadsheet
 		/// <summary>Every cell of the range takes the value: text, a number, a date, true or false, or empty for null.</summary>
 		public object Value
 		{
-			get { return XLRange.FirstCell().Value.ToString(); }
 			set { XLRange.Value = XLCellValue.FromObject(value); }
 		}
 
 		public string NumberFormat
 		{
-			get { return XLRange.Style.NumberFormat.Format; }
 			set { XLRange.Style.NumberFormat.Format = value; }
 		}
 
@@ -309,7 +286,6 @@ namespace DevExpress.Spreadsheet
 
 		public Color FillColor
 		{
-			get { return XLRange.Style.Fill.BackgroundColor.Color; }
 			set { XLRange.Style.Fill.BackgroundColor = XLColor.FromColor(value); }
 		}
 
@@ -320,7 +296,6 @@ namespace DevExpress.Spreadsheet
 		/// <summary>In points, for every row of the range.</summary>
 		public double RowHeight
 		{
-			get { return XLRange.FirstRow().WorksheetRow().Height; }
 			set
 			{
 				foreach (IXLRangeRow row in XLRange.Rows())
@@ -333,7 +308,6 @@ namespace DevExpress.Spreadsheet
 		/// <summary>In points, for every column of the range.</summary>
 		public double ColumnWidth
 		{
-			get { return XLRange.FirstColumn().WorksheetColumn().Width * PointsPerCharacter; }
 			set
 			{
 				foreach (IXLRangeColumn column in XLRange.Columns())
@@ -437,7 +411,6 @@ namespace DevExpress.Spreadsheet
 
 		public Color Color
 		{
-			get { return _font.FontColor.Color; }
 			set { _font.FontColor = XLColor.FromColor(value); }
 		}
 
@@ -450,7 +423,6 @@ namespace DevExpress.Spreadsheet
 		public string Name
 		{
 			get { return _font.FontName; }
-			set { _font.FontName = value; }
 		}
 	}
 
@@ -465,19 +437,16 @@ namespace DevExpress.Spreadsheet
 
 		public int Indent
 		{
-			get { return _alignment.Indent; }
 			set { _alignment.Indent = value; }
 		}
 
 		public SpreadsheetHorizontalAlignment Horizontal
 		{
-			get { return (SpreadsheetHorizontalAlignment)Enum.Parse(typeof(SpreadsheetHorizontalAlignment), _alignment.Horizontal.ToString()); }
 			set { _alignment.Horizontal = (XLAlignmentHorizontalValues)Enum.Parse(typeof(XLAlignmentHorizontalValues), value.ToString()); }
 		}
 
 		public SpreadsheetVerticalAlignment Vertical
 		{
-			get { return (SpreadsheetVerticalAlignment)Enum.Parse(typeof(SpreadsheetVerticalAlignment), _alignment.Vertical.ToString()); }
 			set { _alignment.Vertical = (XLAlignmentVerticalValues)Enum.Parse(typeof(XLAlignmentVerticalValues), value.ToString()); }
 		}
 	}
@@ -515,7 +484,6 @@ namespace DevExpress.Spreadsheet
 
 		public Color Color
 		{
-			get { return _border.TopBorderColor.Color; }
 			set { _border.TopBorderColor = XLColor.FromColor(value); }
 		}
 	}
@@ -583,7 +551,6 @@ namespace DevExpress.Spreadsheet
 
 		public Placement Placement
 		{
-			get { return (Placement)Enum.Parse(typeof(Placement), _picture.Placement.ToString()); }
 			set { _picture.Placement = (XLPicturePlacement)Enum.Parse(typeof(XLPicturePlacement), value.ToString()); }
 		}
 	}

@@ -88,11 +88,6 @@ namespace DevExpress.Xpf.Charts
 		{
 			range.SetValue(AlwaysShowZeroLevelProperty, value);
 		}
-
-		public static bool GetAlwaysShowZeroLevel(Range range)
-		{
-			return (bool)range.GetValue(AlwaysShowZeroLevelProperty);
-		}
 	}
 
 	public class SeriesPoint

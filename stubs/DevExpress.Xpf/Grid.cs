@@ -67,7 +67,6 @@ namespace DevExpress.Xpf.Grid.TreeList
 {
 	public enum TreeListViewHitTest
 	{
-		None,
 		Row,
 		EmptyArea,
 		EmptySpaceAtTheRight,
@@ -78,13 +77,10 @@ namespace DevExpress.Xpf.Grid.TreeList
 		public TreeListCellValueChangedEventArgs(RoutedEvent routedEvent, TreeListView source, TreeListNode node, TreeListColumn column, object value)
 			: base(routedEvent, source)
 		{
-			Node = node;
 			Row = node.Content;
 			Column = column;
 			Value = value;
 		}
-
-		public TreeListNode Node { get; }
 
 		public object Row { get; }
 
