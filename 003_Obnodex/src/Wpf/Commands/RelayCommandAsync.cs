@@ -13,7 +13,7 @@ namespace Obnodex.Wpf.Commands
 
         public RelayCommandAsync(Func<object, Task> execute)
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _execute = execute;
         }
 
         public event EventHandler CanExecuteChanged
