@@ -36,6 +36,7 @@ namespace Obnodex.Tests
 
         public void Dispose()
         {
+            RunViewModelBase.HistoryDispatcher = null;
             _view.UndoStackPopClosedRunFile("Run1", false);
             _view.UndoStackPopClosedRunFile("Run2", false);
             MessengerService.Instance.Unregister("UpdateUndoRedoMenu", OnMenu);
@@ -67,6 +68,20 @@ namespace Obnodex.Tests
         }
 
         [Fact]
+        public void UndoAndRedoStartedInARunViewGoThroughTheDispatcher()
+        {
+            var dispatcher = new RecordingViewModel();
+            RunViewModelBase.HistoryDispatcher = dispatcher;
+
+            _view.UndoStackPush(State("Run1", "a"), true);
+            _view.UndoLastAction(null);
+            _view.RedoLastAction(null);
+
+            Assert.Empty(_view.Applied);
+            Assert.Equal(new object[] { State("Run1", "a"), State("Run1", "reverse of a") }, dispatcher.Applied);
+        }
+
+        [Fact]
         public void SnapshotsKeepTheRedoHistoryAndViewChangesClearIt()
         {
             _view.UndoStackPush(State("Run1", "a"), true);
@@ -83,12 +98,15 @@ namespace Obnodex.Tests
         public void ClosingARunDropsItsStates()
         {
             _view.UndoStackPush(State("Run2", "kept"), true);
+            _view.UndoStackPush(new[] { "ViewOption", "Expand", "" });
+            _view.UndoStackPush(new[] { "Run2", "Results" });
             _view.UndoStackPush(new[] { "Run1", "Results", "OPENED" });
             _view.UndoStackPush(State("Run1", "dropped"), true);
 
+            // Another run holds the menu: only the states naming the closed run go.
             _view.UndoStackPopClosedRunFile("Run1", true);
             _view.UndoLastAction(null);
-            Assert.Equal(new[] { "Run1", "Results", "OPENED" }, _view.Applied[0]);
+            Assert.Equal(new[] { "Run2", "Results" }, _view.Applied[0]);
 
             _view.UndoStackPopClosedRunFile("Run1", false);
             Assert.Equal(Tuple.Create(true, false), _menu);

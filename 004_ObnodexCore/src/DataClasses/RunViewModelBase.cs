@@ -17,6 +17,14 @@ namespace Obnodex.Core.DataClasses
         private static bool _undoRedoHistoryPause;
         #endregion
 
+        /// <summary>
+        /// The view model that applies every entry of the shared history, whichever view model's
+        /// undo or redo took it (the main window's: it hands run-menu states to the run menu and
+        /// run states to the visible view of their run). While none is set, each view model
+        /// applies the entries itself.
+        /// </summary>
+        public static RunViewModelBase HistoryDispatcher { get; set; }
+
         private string _runName;
         private bool _isVisible;
         private RunData _runData;
@@ -147,14 +155,15 @@ namespace Obnodex.Core.DataClasses
         }
 
         /// <summary>
-        /// Drops the states of a closed run (their Item1 is the run name). When no other run took
-        /// over the menu command, no run view is left open, so the run menu's view states go too.
+        /// Drops the states of a closed run (their Item1 is the run name), and the run menu's states
+        /// that name it first. When no other run took over the menu command, no run view is left
+        /// open, so the run menu's other view states go too.
         /// </summary>
         public void UndoStackPopClosedRunFile(string runName, bool otherRunIsActive)
         {
             foreach (var stack in new[] { _undoStack, _redoStack })
             {
-                stack.RemoveAll(s => (s is Tuple<string, object> t && t.Item1 == runName) || (!otherRunIsActive && (s is string[] || s is int)));
+                stack.RemoveAll(s => (s is Tuple<string, object> t && t.Item1 == runName) || (s is string[] a && a[0] == runName) || (!otherRunIsActive && (s is string[] || s is int)));
             }
             NotifyUndoRedoMenu();
         }
@@ -168,7 +177,7 @@ namespace Obnodex.Core.DataClasses
 
             var state = from[from.Count - 1];
             from.RemoveAt(from.Count - 1);
-            var reverse = HistoryAction(state);
+            var reverse = (HistoryDispatcher ?? this).HistoryAction(state);
             if (reverse != null)
             {
                 to.Add(reverse);

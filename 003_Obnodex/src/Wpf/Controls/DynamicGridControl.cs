@@ -90,6 +90,8 @@ namespace Obnodex.Wpf.Controls
             if (!(e.NewValue is null))
             {
                 System.Diagnostics.Trace.WriteLine("Handle Case Where ContentViews Collection reset to new context");
+                // Bound before the window shows: the template must give the grid first.
+                ApplyTemplate();
                 var dynamicGrid = _dynamicGrid;
 
                 // i runs 1, 3, 5, the odd indices between views. Each name carries its index, so

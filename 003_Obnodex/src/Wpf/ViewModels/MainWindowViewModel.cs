@@ -382,6 +382,8 @@ namespace Obnodex.Wpf.ViewModels
             // content list must read the run's children before the run menu clears them.
             RunMenu = new RunMenuViewModel();
             RunMenu.PropertyChanged += RunMenu_PropertyChanged;
+            // Undo and redo started in any run view come back here to be dispatched.
+            HistoryDispatcher = this;
 
             CloseUserMessageCommand = new RelayCommand(CloseUserMessage);
             CloseNotificationMessageCommand = new RelayCommand(CloseNotificationMessage);

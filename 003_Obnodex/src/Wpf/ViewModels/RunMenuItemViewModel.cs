@@ -84,6 +84,8 @@ namespace Obnodex.Wpf.ViewModels
                 {
                     RunItemParentName = this.RunName
                 };
+                // Views of a run are found by their run's name (content list, grid, undo routing).
+                runMenuChild.RunItemViewModel.RunName = this.RunName;
                 
                 Children.Add(runMenuChild);
             }
@@ -93,7 +95,7 @@ namespace Obnodex.Wpf.ViewModels
         /// Flush first so pending edits reach the model, then unregister the children, and only
         /// then announce the removal.
         /// </summary>
-        private async Task RemoveRun(object obj)
+        private Task RemoveRun(object obj)
         {
             FlushModelAndDetectSaveChanges();
 
@@ -103,8 +105,10 @@ namespace Obnodex.Wpf.ViewModels
                 (child.RunItemViewModel as IChildrenDisposableViewModel)?.CleanUp();
             }
 
-            // The removal message is sent from a thread-pool thread, not the caller's thread.
-            await Task.Run(() => MessengerService.Instance.NotifyColleagues("RemoveRun", this));
+            // The removal message is sent on the caller's (UI) thread: its handlers change the
+            // run menu's items and the content grid's children.
+            MessengerService.Instance.NotifyColleagues("RemoveRun", this);
+            return Task.CompletedTask;
         }
 
         /// <summary>
