@@ -6,24 +6,13 @@ namespace Obnodex.WellAssignments.Helpers
     public partial class DataGridDynamicAnalytesBehaviorExtension
     {
         /// <summary>
-        /// The editable grid shows the dilution factor and one column per analyte (the run-time
-        /// properties "_" plus bead region, headed with the analyte name); every other property of
-        /// the well group gets no column.
+        /// The well group lists only its run-time properties ("_" plus bead region), so each
+        /// generated column is an analyte column, headed with the analyte name. The dilution factor
+        /// column is declared in the view, ahead of them.
         /// </summary>
         private static void DataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
-            if (e.PropertyName == "DilutionFactor")
-            {
-                e.Column.Header = "Dilution Factor";
-            }
-            else if (e.PropertyName.StartsWith("_"))
-            {
-                e.Column.Header = (e.PropertyDescriptor as PropertyDescriptor)?.DisplayName ?? string.Empty;
-            }
-            else
-            {
-                e.Cancel = true;
-            }
+            e.Column.Header = (e.PropertyDescriptor as PropertyDescriptor)?.DisplayName ?? string.Empty;
         }
     }
 }
