@@ -699,13 +699,13 @@ namespace Obnodex.WellAssignments.ViewModels
             ShiftModifiedLeftButtonDownCommand = new Wpf.Commands.RelayCommand(ShiftModifiedLeftButtonDown);
             ControlModifiedLeftButtonDownCommand = new Wpf.Commands.RelayCommand(ControlModifiedLeftButtonDown);
             MouseWheelZoomCommand = new Wpf.Commands.RelayCommand(MouseWheelZoom);
-            // Standard, unknown and control need HelperReady, while background and clear only need
-            // a selection.
-            SetWellToStandardCommand = new Wpf.Commands.RelayCommand(SetWellToStandard, HelperReady);
-            SetWellToUnknownCommand = new Wpf.Commands.RelayCommand(SetWellToUnknown, HelperReady);
+            // Standard, unknown and control run HelperReady when clicked, which tells the user when no
+            // well is selected, while background and clear are enabled only with a selection.
+            SetWellToStandardCommand = new Wpf.Commands.RelayCommand(o => { if (HelperReady(o)) SetWellToStandard(o); });
+            SetWellToUnknownCommand = new Wpf.Commands.RelayCommand(o => { if (HelperReady(o)) SetWellToUnknown(o); });
             SetWellToBackgroundCommand = new Wpf.Commands.RelayCommand(SetWellToBackground, AnyWellsSelected);
             SetWellToClearCommand = new Wpf.Commands.RelayCommand(SetWellToClear, AnyWellsSelected);
-            SetWellToControlCommand = new Wpf.Commands.RelayCommand(SetWellToControl, HelperReady);
+            SetWellToControlCommand = new Wpf.Commands.RelayCommand(o => { if (HelperReady(o)) SetWellToControl(o); });
             CopyWellAssignmentCommand = new Wpf.Commands.RelayCommand(CopyWellAssignment);
             PasteWellAssignmentCommand = new Wpf.Commands.RelayCommand(PasteWellAssignment);
             UnSelectAllWellsCommand = new Wpf.Commands.RelayCommand(UnSelectAllWells);
