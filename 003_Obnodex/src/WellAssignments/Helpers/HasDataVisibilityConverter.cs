@@ -20,7 +20,7 @@ namespace Obnodex.WellAssignments.Helpers
             }
             else
             {
-                return 0;
+                return 0d;
             }
         }
 
