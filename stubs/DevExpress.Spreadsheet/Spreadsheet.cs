@@ -482,9 +482,18 @@ namespace DevExpress.Spreadsheet
 			_border = border;
 		}
 
+		/// <summary>A border with no line yet becomes a thin line of the colour.</summary>
 		public Color Color
 		{
-			set { _border.TopBorderColor = XLColor.FromColor(value); }
+			set
+			{
+				if (_border.TopBorder == XLBorderStyleValues.None)
+				{
+					_border.TopBorder = XLBorderStyleValues.Thin;
+				}
+
+				_border.TopBorderColor = XLColor.FromColor(value);
+			}
 		}
 	}
 
@@ -520,19 +529,24 @@ namespace DevExpress.Spreadsheet
 		/// <summary>Places the image with its top left corner on the cell.</summary>
 		public Picture AddPicture(SpreadsheetImageSource source, Cell topLeft)
 		{
-			IXLPicture picture = _worksheet.Sheet.AddPicture(new MemoryStream(source.Png)).MoveTo(topLeft.XLRange.FirstCell());
-			return new Picture(picture);
+			IXLCell cell = topLeft.XLRange.FirstCell();
+			return new Picture(_worksheet.Sheet.AddPicture(new MemoryStream(source.Png)).MoveTo(cell), cell);
 		}
 	}
 
 	public class Picture
 	{
 		private const double PixelsPerPoint = 96.0 / 72.0;
+		private const double PixelsPerCharacter = 7;
+		/// <summary>Characters ClosedXML adds to a column's width when it saves it (the cell padding).</summary>
+		private const double ColumnWidthPadding = 0.710625;
 		private readonly IXLPicture _picture;
+		private readonly IXLCell _topLeft;
 
-		internal Picture(IXLPicture picture)
+		internal Picture(IXLPicture picture, IXLCell topLeft)
 		{
 			_picture = picture;
+			_topLeft = topLeft;
 		}
 
 		/// <summary>In points.</summary>
@@ -549,9 +563,48 @@ namespace DevExpress.Spreadsheet
 			set { _picture.Height = (int)Math.Round(value * PixelsPerPoint); }
 		}
 
+		/// <summary>
+		/// Either way the picture keeps its size and its top left corner on the cell it was added at: FreeFloating
+		/// places it there on the sheet, MoveAndSize anchors it from that cell to the cell its bottom right corner is in.
+		/// </summary>
 		public Placement Placement
 		{
-			set { _picture.Placement = (XLPicturePlacement)Enum.Parse(typeof(XLPicturePlacement), value.ToString()); }
+			set
+			{
+				int left = Edge(true, _topLeft.Address.ColumnNumber);
+				int top = Edge(false, _topLeft.Address.RowNumber);
+				if (value == Placement.FreeFloating)
+				{
+					_picture.MoveTo(left, top);
+					return;
+				}
+
+				int column = _topLeft.Address.ColumnNumber;
+				int row = _topLeft.Address.RowNumber;
+				while (Edge(true, column + 1) <= left + _picture.Width)
+				{
+					column++;
+				}
+
+				while (Edge(false, row + 1) <= top + _picture.Height)
+				{
+					row++;
+				}
+
+				_picture.MoveTo(_topLeft, 0, 0, _topLeft.Worksheet.Cell(row, column), left + _picture.Width - Edge(true, column), top + _picture.Height - Edge(false, row));
+			}
+		}
+
+		/// <summary>Pixels from the sheet's left edge to the column's (or top edge to the row's) start.</summary>
+		private int Edge(bool columns, int number)
+		{
+			double pixels = 0;
+			for (int i = 1; i < number; i++)
+			{
+				pixels += columns ? (_topLeft.Worksheet.Column(i).Width + ColumnWidthPadding) * PixelsPerCharacter : _topLeft.Worksheet.Row(i).Height * PixelsPerPoint;
+			}
+
+			return (int)Math.Round(pixels);
 		}
 	}
 }
