@@ -1,7 +1,9 @@
 // Stand-in for the DevExpress WPF chart (DevExpress.Xpf.Charts.v21.2), which no package registry here serves; the
-// program's start loads this assembly by name. It is plain and draws nothing of its own: the chart keeps its
-// diagram, the diagram its series and axes, each series its points; DiagramToPoint maps a data point onto the
-// diagram's area (logarithmic where the axis is), and ExportToImage writes a PNG of the chart as WPF renders it.
+// program's start loads this assembly by name. It is plain: the chart keeps its diagram, the diagram its series and
+// axes, each series its points; DiagramToPoint maps a data point onto the diagram's area (logarithmic where the axis
+// is), and the diagram draws each visible series there in its own colour, a line series as a line through its points,
+// a point series as small markers (no legend, labels or ticks). Its transparent background takes the chart's clicks,
+// and ExportToImage lays the chart out and writes a PNG of it.
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -25,10 +27,22 @@ namespace DevExpress.Xpf.Charts
 			set { Content = value; }
 		}
 
+		/// <summary>
+		/// Lays the chart out first, so data set since the last layout pass is drawn; the chart is painted through a
+		/// brush so that its place in its parent does not shift the picture.
+		/// </summary>
 		public void ExportToImage(Stream stream)
 		{
+			UpdateLayout();
 			var bitmap = new RenderTargetBitmap((int)Math.Max(1, ActualWidth), (int)Math.Max(1, ActualHeight), 96, 96, PixelFormats.Pbgra32);
-			bitmap.Render(this);
+			var visual = new DrawingVisual();
+			using (DrawingContext context = visual.RenderOpen())
+			{
+				var area = new Rect(0, 0, ActualWidth, ActualHeight);
+				context.DrawRectangle(new VisualBrush(this) { Viewbox = area, ViewboxUnits = BrushMappingMode.Absolute }, null, area);
+			}
+
+			bitmap.Render(visual);
 			var encoder = new PngBitmapEncoder();
 			encoder.Frames.Add(BitmapFrame.Create(bitmap));
 			encoder.Save(stream);
@@ -109,13 +123,14 @@ namespace DevExpress.Xpf.Charts
 	{
 	}
 
+	/// <summary>A change of points or visibility redraws the diagram that holds the series.</summary>
 	public abstract class Series : FrameworkElement
 	{
 		public static readonly DependencyProperty PointsProperty =
-			DependencyProperty.Register("Points", typeof(SeriesPointCollection), typeof(Series));
+			DependencyProperty.Register("Points", typeof(SeriesPointCollection), typeof(Series), new PropertyMetadata(null, Redraw));
 
 		public static readonly DependencyProperty VisibleProperty =
-			DependencyProperty.Register("Visible", typeof(bool), typeof(Series), new PropertyMetadata(true));
+			DependencyProperty.Register("Visible", typeof(bool), typeof(Series), new PropertyMetadata(true, Redraw));
 
 		public SeriesPointCollection Points
 		{
@@ -128,6 +143,11 @@ namespace DevExpress.Xpf.Charts
 			get { return (bool)GetValue(VisibleProperty); }
 			set { SetValue(VisibleProperty, value); }
 		}
+
+		private static void Redraw(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			(((Series)d).Parent as UIElement)?.InvalidateVisual();
+		}
 	}
 
 	public class LineSeries2D : Series
@@ -138,19 +158,26 @@ namespace DevExpress.Xpf.Charts
 	{
 	}
 
+	/// <summary>
+	/// Draws its series (an axis change, such as Logarithmic, redraws them) over a transparent background that takes
+	/// the clicks on the chart.
+	/// </summary>
 	[ContentProperty("Series")]
 	public class XYDiagram2D : ItemsControl
 	{
 		public static readonly DependencyProperty AxisXProperty =
-			DependencyProperty.Register("AxisX", typeof(AxisX2D), typeof(XYDiagram2D), new PropertyMetadata(null));
+			DependencyProperty.Register("AxisX", typeof(AxisX2D), typeof(XYDiagram2D), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 
 		public static readonly DependencyProperty AxisYProperty =
-			DependencyProperty.Register("AxisY", typeof(AxisY2D), typeof(XYDiagram2D), new PropertyMetadata(null));
+			DependencyProperty.Register("AxisY", typeof(AxisY2D), typeof(XYDiagram2D), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+
+		private static readonly Brush[] SeriesBrushes = { Brushes.RoyalBlue, Brushes.DarkOrange, Brushes.SeaGreen, Brushes.Firebrick, Brushes.MediumPurple, Brushes.Teal, Brushes.Goldenrod };
 
 		public XYDiagram2D()
 		{
 			AxisX = new AxisX2D();
 			AxisY = new AxisY2D();
+			Background = Brushes.Transparent;
 		}
 
 		public ItemCollection Series => Items;
@@ -178,6 +205,34 @@ namespace DevExpress.Xpf.Charts
 			double x = Scale(argument, points.Select(p => p.NumericalArgument), AxisX.Logarithmic);
 			double y = Scale(value, points.Select(p => p.Value), AxisY.Logarithmic);
 			return new ControlCoordinates(new Point(x * ActualWidth, (1 - y) * ActualHeight));
+		}
+
+		protected override void OnRender(DrawingContext drawingContext)
+		{
+			base.OnRender(drawingContext);
+			var series = Series.OfType<Series>().ToList();
+			for (int i = 0; i < series.Count; i++)
+			{
+				if (!series[i].Visible || series[i].Points == null)
+				{
+					continue;
+				}
+
+				Brush brush = SeriesBrushes[i % SeriesBrushes.Length];
+				var points = series[i].Points.Select(p => DiagramToPoint(p.NumericalArgument, p.Value).Point).ToList();
+				var pen = new Pen(brush, 1.5);
+				for (int j = 0; j < points.Count; j++)
+				{
+					if (!(series[i] is LineSeries2D))
+					{
+						drawingContext.DrawEllipse(brush, null, points[j], 3, 3);
+					}
+					else if (j > 0)
+					{
+						drawingContext.DrawLine(pen, points[j - 1], points[j]);
+					}
+				}
+			}
 		}
 
 		private static double Scale(double v, System.Collections.Generic.IEnumerable<double> values, bool logarithmic)
