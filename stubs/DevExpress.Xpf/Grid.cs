@@ -1,9 +1,11 @@
 // Stand-in for the DevExpress tree-list grid (DevExpress.Xpf.Grid), which no package registry here serves.
 // It is plain: TreeListControl shows its TreeListView, a stock ListView whose rows are the nodes built from
-// ItemsSource (children from ChildNodesPath, expanded as ExpandStateFieldName says) and whose GridView columns
-// are the visible TreeListColumns (from Columns or generated from ColumnsSource with ColumnGeneratorStyle), each
-// cell a LightweightCellEditor in the column's CellStyle, a bool column as a check box whose click is posted as a
-// cell edit. Only the members this program's code and XAML use.
+// ItemsSource (children from ChildNodesPath, expanded as ExpandStateFieldName says, a row with children opened and
+// closed by a toggle in its first cell) and whose GridView columns are the visible TreeListColumns (from Columns or
+// generated from ColumnsSource with ColumnGeneratorStyle), each cell a LightweightCellEditor in the column's
+// CellStyle showing the value in the column's DisplayFormat, a bool column as a check box whose click is posted as a
+// cell edit. The selected row, SelectedItem and SelectedItems follow each other. Only the members this program's
+// code and XAML use.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +15,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Markup;
@@ -57,7 +60,16 @@ namespace DevExpress.Xpf.Editors.Settings
 
 	public class TextEditSettings
 	{
-		public string DisplayFormat { get; set; }
+		private string _displayFormat;
+
+		internal event Action Changed;
+
+		/// <summary>A change remakes the cells of the column that uses these settings.</summary>
+		public string DisplayFormat
+		{
+			get { return _displayFormat; }
+			set { _displayFormat = value; Changed?.Invoke(); }
+		}
 
 		public EditSettingsHorizontalAlignment HorizontalContentAlignment { get; set; }
 	}
@@ -70,6 +82,8 @@ namespace DevExpress.Xpf.Grid.TreeList
 		Row,
 		EmptyArea,
 		EmptySpaceAtTheRight,
+		ColumnHeader,
+		ScrollBar,
 	}
 
 	public class TreeListCellValueChangedEventArgs : RoutedEventArgs
@@ -114,8 +128,13 @@ namespace DevExpress.Xpf.Grid
 
 		public int RowHandle { get; internal set; }
 
-		/// <summary>Indented caption of the row, for the first column.</summary>
-		public string Indent => ParentNode == null ? (Nodes.Count > 0 ? (IsExpanded ? "- " : "+ ") : string.Empty) : "    ";
+		/// <summary>Indent of a child row, before its first cell.</summary>
+		public string Indent => ParentNode == null ? string.Empty : "    ";
+
+		/// <summary>The expand toggle shows on a row with children; on other rows its room stays empty.</summary>
+		public Visibility ExpandButtonVisibility => Nodes.Count > 0 ? Visibility.Visible : Visibility.Hidden;
+
+		public string ExpandButtonText => IsExpanded ? "-" : "+";
 
 		internal string ExpandStateFieldName { get; set; }
 
@@ -191,7 +210,21 @@ namespace DevExpress.Xpf.Grid
 		public TextEditSettings EditSettings
 		{
 			get { return _editSettings; }
-			set { _editSettings = value; Changed?.Invoke(); }
+			set
+			{
+				if (_editSettings != null)
+				{
+					_editSettings.Changed -= OnEditSettingsChanged;
+				}
+
+				_editSettings = value;
+				if (value != null)
+				{
+					value.Changed += OnEditSettingsChanged;
+				}
+
+				Changed?.Invoke();
+			}
 		}
 
 		public DefaultBoolean AllowEditing
@@ -205,6 +238,11 @@ namespace DevExpress.Xpf.Grid
 		public DefaultBoolean AllowSorting { get; set; }
 
 		public ColumnSortOrder SortOrder { get; set; }
+
+		private void OnEditSettingsChanged()
+		{
+			Changed?.Invoke();
+		}
 	}
 
 	public class TreeListColumn : GridColumnBase
@@ -246,12 +284,17 @@ namespace DevExpress.Xpf.Grid
 
 	public class TreeListControl : ContentControl
 	{
+		/// <summary>The first row decides which columns show check boxes, so new rows make the cells again.</summary>
 		public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource",
-			typeof(IEnumerable), typeof(TreeListControl), new PropertyMetadata(null, (d, e) => ((TreeListControl)d).RefreshData()));
+			typeof(IEnumerable), typeof(TreeListControl), new PropertyMetadata(null, (d, e) =>
+			{
+				((TreeListControl)d).View?.RefreshColumns();
+				((TreeListControl)d).RefreshData();
+			}));
 
 		public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register("SelectedItem",
 			typeof(object), typeof(TreeListControl), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-				(d, e) => ((TreeListControl)d).View?.SelectContent(e.NewValue)));
+				(d, e) => ((TreeListControl)d).View?.SelectContent(e.NewValue, true)));
 
 		public static readonly DependencyProperty CurrentItemProperty = DependencyProperty.Register("CurrentItem",
 			typeof(object), typeof(TreeListControl), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
@@ -263,6 +306,7 @@ namespace DevExpress.Xpf.Grid
 			typeof(TreeListView), typeof(TreeListControl), new PropertyMetadata(null, (d, e) => ((TreeListControl)d).OnViewChanged((TreeListView)e.NewValue)));
 
 		private int _dataUpdateLocks;
+		private bool _selectionInStep;
 
 		public TreeListControl()
 		{
@@ -276,11 +320,22 @@ namespace DevExpress.Xpf.Grid
 
 				View?.RefreshColumns();
 			};
-			SelectedItems = new ObservableCollection<object>();
+			var selectedItems = new ObservableCollection<object>();
+			selectedItems.CollectionChanged += (s, e) =>
+			{
+				if (!_selectionInStep)
+				{
+					_selectionInStep = true;
+					SelectedItem = selectedItems.FirstOrDefault();
+					_selectionInStep = false;
+				}
+			};
+			SelectedItems = selectedItems;
 		}
 
 		public ObservableCollection<TreeListColumn> Columns { get; }
 
+		/// <summary>The selected row's item, or none; emptying it clears the selection.</summary>
 		public IList SelectedItems { get; }
 
 		/// <summary>Each item gets a column in ColumnGeneratorStyle, with the item as its DataContext.</summary>
@@ -360,6 +415,22 @@ namespace DevExpress.Xpf.Grid
 			}
 		}
 
+		/// <summary>SelectedItems follows the row selected in the view.</summary>
+		internal void SelectedRowChanged(object content)
+		{
+			if (!_selectionInStep)
+			{
+				_selectionInStep = true;
+				SelectedItems.Clear();
+				if (content != null)
+				{
+					SelectedItems.Add(content);
+				}
+
+				_selectionInStep = false;
+			}
+		}
+
 		internal void RefreshData()
 		{
 			if (_dataUpdateLocks == 0)
@@ -422,6 +493,8 @@ namespace DevExpress.Xpf.Grid
 				{
 					DataControl.SelectedItem = node.Content;
 				}
+
+				DataControl?.SelectedRowChanged((SelectedItem as TreeListNode)?.Content);
 			};
 			MouseDoubleClick += (s, e) =>
 			{
@@ -476,17 +549,22 @@ namespace DevExpress.Xpf.Grid
 			var hitInfo = new TreeListViewHitInfo { RowHandle = -1, HitTest = TreeListViewHitTest.EmptyArea };
 			DependencyObject hit = InputHitTest(point) as DependencyObject;
 			DependencyObject cell = null;
-			while (hit != null && !(hit is ListViewItem))
+			while (hit != null && !(hit is ListViewItem) && !(hit is ScrollBar) && !(hit is GridViewHeaderRowPresenter))
 			{
 				if (VisualTreeHelper.GetParent(hit) is GridViewRowPresenter)
 				{
 					cell = hit;
 				}
 
+				hitInfo.InNodeExpandButton |= hit.GetType() == typeof(ToggleButton);
 				hit = VisualTreeHelper.GetParent(hit);
 			}
 
-			if (hit is ListViewItem item && item.Content is TreeListNode node)
+			if (hit is ScrollBar || hit is GridViewHeaderRowPresenter)
+			{
+				hitInfo.HitTest = hit is ScrollBar ? TreeListViewHitTest.ScrollBar : TreeListViewHitTest.ColumnHeader;
+			}
+			else if (hit is ListViewItem item && item.Content is TreeListNode node)
 			{
 				hitInfo.RowHandle = node.RowHandle;
 				hitInfo.HitTest = TreeListViewHitTest.Row;
@@ -532,8 +610,26 @@ namespace DevExpress.Xpf.Grid
 			PostEditor();
 		}
 
-		internal void SelectContent(object content)
+		/// <summary>Scrolls to the node that shows the row.</summary>
+		public new void ScrollIntoView(object row)
 		{
+			base.ScrollIntoView(Items.OfType<TreeListNode>().FirstOrDefault(n => Equals(n.Content, row)) ?? row);
+		}
+
+		/// <summary>
+		/// Selects the row's node. With expand (the row was set as SelectedItem), a row under a collapsed parent is
+		/// selected once its parent is expanded and the rows are made again.
+		/// </summary>
+		internal void SelectContent(object content, bool expand)
+		{
+			TreeListNode parent = _allNodes.FirstOrDefault(n => Equals(n.Content, content))?.ParentNode;
+			if (expand && parent != null && !parent.IsExpanded)
+			{
+				parent.IsExpanded = true;
+				DataControl.RefreshData();
+				return;
+			}
+
 			SelectedItem = Items.OfType<TreeListNode>().FirstOrDefault(n => Equals(n.Content, content));
 		}
 
@@ -578,7 +674,7 @@ namespace DevExpress.Xpf.Grid
 			ItemsSource = rows;
 			if (DataControl != null)
 			{
-				SelectContent(DataControl.SelectedItem);
+				SelectContent(DataControl.SelectedItem, false);
 			}
 		}
 
@@ -630,6 +726,12 @@ namespace DevExpress.Xpf.Grid
 					var indent = new FrameworkElementFactory(typeof(TextBlock));
 					indent.SetBinding(TextBlock.TextProperty, new Binding("Indent"));
 					cell.AppendChild(indent);
+					var expander = new FrameworkElementFactory(typeof(ToggleButton));
+					expander.SetBinding(ToggleButtonIsChecked, new Binding("IsExpanded"));
+					expander.SetBinding(ContentControl.ContentProperty, new Binding("ExpandButtonText"));
+					expander.SetBinding(VisibilityProperty, new Binding("ExpandButtonVisibility"));
+					expander.SetValue(WidthProperty, 16.0);
+					cell.AppendChild(expander);
 					first = false;
 				}
 
