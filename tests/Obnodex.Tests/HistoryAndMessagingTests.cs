@@ -102,6 +102,7 @@ namespace Obnodex.Tests
             _view.UndoStackPush(new[] { "Run2", "Results" });
             _view.UndoStackPush(new[] { "Run1", "Results", "OPENED" });
             _view.UndoStackPush(State("Run1", "dropped"), true);
+            _view.UndoStackPush(Tuple.Create("Run1", "dropped too"), true);
 
             // Another run holds the menu: only the states naming the closed run go.
             _view.UndoStackPopClosedRunFile("Run1", true);

@@ -155,7 +155,7 @@ namespace Obnodex.Core.DataClasses
         }
 
         /// <summary>
-        /// Drops the states of a closed run (their Item1 is the run name), and the run menu's states
+        /// Drops the states of a closed run (tuples whose Item1 is the run name), and the run menu's states
         /// that name it first. When no other run took over the menu command, no run view is left
         /// open, so the run menu's other view states go too.
         /// </summary>
@@ -163,7 +163,7 @@ namespace Obnodex.Core.DataClasses
         {
             foreach (var stack in new[] { _undoStack, _redoStack })
             {
-                stack.RemoveAll(s => (s is Tuple<string, object> t && t.Item1 == runName) || (s is string[] a && a[0] == runName) || (!otherRunIsActive && (s is string[] || s is int)));
+                stack.RemoveAll(s => (s is Tuple<string, object> t && t.Item1 == runName) || (s is Tuple<string, string> u && u.Item1 == runName) || (s is string[] a && a[0] == runName) || (!otherRunIsActive && (s is string[] || s is int)));
             }
             NotifyUndoRedoMenu();
         }
