@@ -509,9 +509,12 @@ namespace DevExpress.Spreadsheet
 
 		public static SpreadsheetImageSource FromImage(Image image)
 		{
+			// The chart's image comes from a stream already closed (CurveView.CopyChartImageToImage), which GDI+ would
+			// read again to save it as it was loaded: a copy of its pixels is saved instead.
 			using (var stream = new MemoryStream())
+			using (var copy = new Bitmap(image))
 			{
-				image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+				copy.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
 				return new SpreadsheetImageSource(stream.ToArray());
 			}
 		}
