@@ -15,7 +15,6 @@ namespace Obnodex.Core.DataClasses
         private static readonly List<object> _undoStack = new List<object>();
         private static readonly List<object> _redoStack = new List<object>();
         private static bool _undoRedoHistoryPause;
-        #endregion
 
         /// <summary>
         /// The view model that applies every entry of the shared history, whichever view model's
@@ -24,6 +23,7 @@ namespace Obnodex.Core.DataClasses
         /// applies the entries itself.
         /// </summary>
         public static RunViewModelBase HistoryDispatcher { get; set; }
+        #endregion
 
         private string _runName;
         private bool _isVisible;
@@ -155,9 +155,9 @@ namespace Obnodex.Core.DataClasses
         }
 
         /// <summary>
-        /// Drops the states of a closed run (tuples whose Item1 is the run name), and the run menu's states
-        /// that name it first. When no other run took over the menu command, no run view is left
-        /// open, so the run menu's other view states go too.
+        /// Drops the states of a closed run (tuples whose Item1 is the run name), and the run
+        /// menu's states that name it first. When no other run took over the menu command, no run
+        /// view is left open, so the run menu's other view states go too.
         /// </summary>
         public void UndoStackPopClosedRunFile(string runName, bool otherRunIsActive)
         {
