@@ -570,7 +570,8 @@ namespace DevExpress.Xpf.Grid
 				hitInfo.HitTest = TreeListViewHitTest.Row;
 				if (cell != null)
 				{
-					int columnIndex = ((Panel)VisualTreeHelper.GetParent(cell)).Children.IndexOf((UIElement)cell);
+					DependencyObject rowPresenter = VisualTreeHelper.GetParent(cell);
+					int columnIndex = Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(rowPresenter)).First(i => VisualTreeHelper.GetChild(rowPresenter, i) == cell);
 					hitInfo.Column = VisibleColumns.ElementAtOrDefault(columnIndex);
 				}
 			}

@@ -111,6 +111,8 @@ namespace Obnodex.Core.Logging
             // This touches EnvironmentService first, so the user data folder exists before the
             // sinks are built.
             LogLocation = Path.Combine(EnvironmentService.Instance.GetCurrentUserAppDataPath(), @"AppLogs\");
+            // The sinks make the folder only on their first write; Save Diagnostic lists it before.
+            Directory.CreateDirectory(LogLocation);
 
             // Pruning runs before the sinks open their files, so no current log is locked during
             // deletion.

@@ -330,6 +330,12 @@ namespace Obnodex.Wpf.ViewModels
             get => _isExpanded;
             set
             {
+                // Recorded for undo by RunMenuViewModel with the value before the change; Expand
+                // All, Collapse All and the replay pause the history, so their changes are not.
+                if (_isExpanded != value)
+                {
+                    MessengerService.Instance.NotifyColleagues("RunFileExpand", Tuple.Create(RunName, _isExpanded));
+                }
                 _isExpanded = value;
                 NotifyOnPropertyChanged(nameof(IsExpanded));
             }

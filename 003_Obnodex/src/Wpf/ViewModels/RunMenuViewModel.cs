@@ -407,19 +407,22 @@ namespace Obnodex.Wpf.ViewModels
                         // r stays the result.
                         string[] r = { "ViewOption", "", runMenuChild[2] };
                         RunMenuItemViewModel rm = RunMenuRuns.FirstOrDefault(r => r.RunName == runMenuChild[2]);
-                        UndoRedoHistoryPause = true;
-                        if (runMenuChild[1] == "ExpandSingle")
+                        if (rm != null)
                         {
-                            r[1] = "CollapseSingle";
-                            rm.IsExpanded = true;
+                            UndoRedoHistoryPause = true;
+                            if (runMenuChild[1] == "ExpandSingle")
+                            {
+                                r[1] = "CollapseSingle";
+                                rm.IsExpanded = true;
+                            }
+                            else
+                            {
+                                r[1] = "ExpandSingle";
+                                rm.IsExpanded = false;
+                            }
+                            UndoRedoHistoryPause = false;
+                            returnState = r;
                         }
-                        else
-                        {
-                            r[1] = "ExpandSingle";
-                            rm.IsExpanded = false;
-                        }
-                        UndoRedoHistoryPause = false;
-                        returnState = r;
                     }
 
                     if (runMenuChild[1] == "Expand")
@@ -576,10 +579,10 @@ namespace Obnodex.Wpf.ViewModels
                     }
                     else
                     {
-                        var run = _runMenuRuns.First(rmr => rmr.RunName == runMenuChild[0]);
+                        var run = _runMenuRuns.FirstOrDefault(rmr => rmr.RunName == runMenuChild[0]);
                         if (run != null)
                         {
-                            var runChild = run.Children.First(rmc => rmc.RunItemName == runMenuChild[1]);
+                            var runChild = run.Children.FirstOrDefault(rmc => rmc.RunItemName == runMenuChild[1]);
 
                             if (runChild != null)
                             {
