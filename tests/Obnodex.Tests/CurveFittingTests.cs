@@ -48,6 +48,11 @@ namespace Obnodex.Tests
             Assert.True(rSquare4 > 0.9999);
             Assert.Equal(5, coefficients5.Length);
             Assert.True(rSquare5 > 0.999);
+
+            // With scatter between replicates both paths minimise the same weighted sum of squares.
+            var noisy = Ys(Known4P).Select((y, i) => y * (i % 2 == 0 ? 1.05 : 0.95)).ToArray();
+            AssertClose(CurveFitting.DotNetLevMar4P(Xs(), noisy.ToArray(), CurveWeightingEnum.OneOverYSquared, out _),
+                CurveFitting.CSMPFitLevMar(CurveFitEnum.FourPL, Xs(), noisy.ToArray(), CurveWeightingEnum.OneOverYSquared, out _), 0.001);
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace Jaldevan.Core.Curve
 				/* Y =  yMin + (yMax - (yMin)) / (1.0 + ((x / EC50)^slope))^ asymmetry */
 				for (i = 0; i < dy.Length; i++)
 				{
-					dy[i] = (Math.Pow((yval[i] - (d + ((a - d) / (Math.Pow((1.0 + Math.Pow(xval[i] / c, b)), g))))), 2.0)) * Math.Abs(eTn[i]);
+					dy[i] = (yval[i] - (d + ((a - d) / (Math.Pow((1.0 + Math.Pow(xval[i] / c, b)), g))))) * Math.Sqrt(Math.Abs(eTn[i]));
 				}
 			}
 			else if (p.Length == 4)
@@ -45,7 +45,7 @@ namespace Jaldevan.Core.Curve
 				/* Y =  yMin + (yMax - (yMin)) / (1.0 + ((x / EC50)^slope)) */
 				for (i = 0; i < dy.Length; i++)
 				{
-					dy[i] = (Math.Pow((yval[i] - (d + ((a - d) / (1.0 + Math.Pow(xval[i] / c, b))))), 2.0)) * Math.Abs(eTn[i]);
+					dy[i] = (yval[i] - (d + ((a - d) / (1.0 + Math.Pow(xval[i] / c, b))))) * Math.Sqrt(Math.Abs(eTn[i]));
 				}
 			}
 			else
