@@ -548,7 +548,7 @@ namespace Jaldevan.Core.Data
 
                 if (data._versionNumber < data.VersionNumberDefault)
                 {
-                    data.UpgradeToCurrentVersion(memStream.GetBuffer());
+                    data.UpgradeToCurrentVersion(memStream.ToArray());
                 }
             }
         }

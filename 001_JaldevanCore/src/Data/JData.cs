@@ -606,7 +606,7 @@ namespace Jaldevan.Core.Data
 
 				if (data._versionNumber < data.VersionNumberDefault)
 				{
-					data.UpgradeToCurrentVersion(stream.GetBuffer());
+					data.UpgradeToCurrentVersion(stream.ToArray());
 				}
 			}
 		}
