@@ -21,6 +21,13 @@ namespace Jaldevan.Core
             }
         }
 
+        protected override void ClearItems()
+        {
+            foreach (T item in this)
+                item.PropertyChanged -= new PropertyChangedEventHandler(ItemPropertyChanged);
+            base.ClearItems();
+        }
+
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnCollectionChanged(e);
