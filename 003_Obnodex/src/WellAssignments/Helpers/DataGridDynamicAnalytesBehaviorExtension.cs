@@ -155,6 +155,7 @@ namespace Obnodex.WellAssignments.Helpers
                     // Analyte columns are matched by sort member path "_" plus the BeadID, so
                     // BeadID 12 matches "_12".
                     DataGridColumn col = obs.FirstOrDefault(c => c.SortMemberPath == $"_{analyte.BeadID}");
+                    if (col == null) continue;
                     col.Header = (analyte.Name != null) ? analyte.Name : string.Empty;
                     // Offset by one so the first column stays at position 0, ahead of the
                     // analytes: analyte DisplayIndex 0 goes to column 1.
