@@ -71,11 +71,18 @@ namespace Obnodex.WellAssignments.Helpers
 
             var barHeight = scrollViewerChanged.ScrollableHeight;
             var verticalChange = e.VerticalChange;
+            // The other grid swallows its echo of a scroll only when that scroll moves it.
+            var otherGrid = plateAssignment as ExtendedDataGrid;
 
             if (System.Math.Abs(e.VerticalChange) >= barHeight)
             {
+                if (otherGrid != null && plateAssignmentScrollViewer.VerticalOffset != System.Math.Max(0, System.Math.Min(verticalChange, plateAssignmentScrollViewer.ScrollableHeight)))
+                {
+                    otherGrid._programaticallyScrolling = true;
+                }
                 scrollViewerChanged.ScrollToVerticalOffset(verticalChange);
                 plateAssignmentScrollViewer.ScrollToVerticalOffset(verticalChange);
+                vm.DataGridScrollValue = (int)e.VerticalOffset;
                 return;
             }
 
@@ -83,7 +90,6 @@ namespace Obnodex.WellAssignments.Helpers
             // The shared offset is kept in the view model and clamped to 0..ScrollableHeight. For
             // example, 90 plus a change of 30 with a height of 100 gives 100. Fractional changes
             // are truncated by the int cast.
-            _programaticallyScrolling = true;
             if (e.VerticalChange > 0)
             {
                 if (vm.DataGridScrollValue + verticalChange > barHeight)
@@ -105,6 +111,10 @@ namespace Obnodex.WellAssignments.Helpers
                 {
                     vm.DataGridScrollValue += (int)verticalChange;
                 }
+            }
+            if (otherGrid != null && plateAssignmentScrollViewer.VerticalOffset != System.Math.Min(vm.DataGridScrollValue, plateAssignmentScrollViewer.ScrollableHeight))
+            {
+                otherGrid._programaticallyScrolling = true;
             }
             scrollViewerChanged.ScrollToVerticalOffset(vm.DataGridScrollValue);
             plateAssignmentScrollViewer.ScrollToVerticalOffset(vm.DataGridScrollValue);
