@@ -662,6 +662,7 @@ namespace Obnodex.WellAssignments.ViewModels
                         }
                         catch (Exception)
                         {
+                            colIndex++;
                             continue;
                         }
                     }
@@ -681,6 +682,10 @@ namespace Obnodex.WellAssignments.ViewModels
                 highlightedCell.Key.DilutionFactor = null;
                 foreach (String analyteBeadRegionKey in highlightedCell.Value)
                 {
+                    if (analyteBeadRegionKey == nameof(AnalyteDetailModel.DilutionFactor))
+                    {
+                        continue;
+                    }
                     highlightedCell.Key.ExpectedConcentration[analyteBeadRegionKey] = null;
                     highlightedCell.Key.SetPropertyValue<double?>(analyteBeadRegionKey, null);
                 }

@@ -1103,6 +1103,7 @@ namespace Obnodex.WellAssignments.ViewModels
                             }
                             catch (Exception)
                             {
+                                colIndex++;
                                 continue;
                             }
 
@@ -1128,6 +1129,10 @@ namespace Obnodex.WellAssignments.ViewModels
                 s.Key.DilutionFactor = null;
                 foreach (var i in s.Value)
                 {
+                    if (i == "DilutionFactor")
+                    {
+                        continue;
+                    }
                     s.Key.ExpectedConcentration[i] = null;
                     s.Key.SetPropertyValue<double?>(i, null);
                 }
