@@ -1972,9 +1972,9 @@ namespace Obnodex.WellAssignments.ViewModels
                 var parentWellGroup = PlateAssignmentGroups.FirstOrDefault((pag) => { return pag.Wells.Contains(well); });
                 bool backgroundChanging = false;
                 bool noBackgroundChanging = false;
-                // The comparison uses the first point found with this well name on any plate.
-                var anAnalytePoint = Analytes.SelectMany((a) => { return a.Points.Where((ap) => { return ap.WellName == well.Name; }); }).FirstOrDefault();
-                if (Analytes.Any((a) => { return a.Points.Any((ap) => { return ap.WellName == well.Name; }); }))
+                // The comparison uses the point with this well name on the well's own plate.
+                var anAnalytePoint = Analytes.SelectMany((a) => { return a.Points.Where((ap) => { return ap.WellName == well.Name && ap.PlateId == well.PlateId.ToString(); }); }).FirstOrDefault();
+                if (Analytes.Any((a) => { return a.Points.Any((ap) => { return ap.WellName == well.Name && ap.PlateId == well.PlateId.ToString(); }); }))
                 {
                     if (anAnalytePoint.SampleUse != well.SampleUse)
                     {

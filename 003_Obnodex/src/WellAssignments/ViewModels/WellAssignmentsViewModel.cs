@@ -2736,10 +2736,9 @@ namespace Obnodex.WellAssignments.ViewModels
                 var assignmentGroup = PlateAssignmentGroups.FirstOrDefault(pag => pag.Wells.Contains(well));
                 bool wasABackgroundWell = false;
                 bool wasAnAssaySetWell = false;
-                // Points are matched on well name only here; the plate id is checked in the inner
-                // loop.
-                var analytePoint = Analytes.SelectMany(a => a.Points.Where(ap => ap.WellName == well.Name)).FirstOrDefault();
-                if (Analytes.Any(a => a.Points.Any(apoint => apoint.WellName == well.Name)))
+                // Points are matched on well name and plate id.
+                var analytePoint = Analytes.SelectMany(a => a.Points.Where(ap => ap.WellName == well.Name && ap.PlateId == well.PlateId.ToString())).FirstOrDefault();
+                if (Analytes.Any(a => a.Points.Any(apoint => apoint.WellName == well.Name && apoint.PlateId == well.PlateId.ToString())))
                 {
                     if (analytePoint.SampleUse != well.SampleUse)
                     {
