@@ -173,7 +173,19 @@ namespace Obnodex.WellAssignments.ViewModels
             {
                 if (_wells != value)
                 {
+                    if (_wells != null)
+                    {
+                        _wells.CollectionChanged -= Wells_CollectionChanged;
+                        _wells.ItemPropertyChanged -= Wells_ItemPropertyChanged;
+                    }
                     _wells = value;
+                    if (_wells != null)
+                    {
+                        _wells.CollectionChanged += Wells_CollectionChanged;
+                        _wells.ItemPropertyChanged += Wells_ItemPropertyChanged;
+                        SetWellNames();
+                        WellSelected = _wells.Any(w => w.IsSelected);
+                    }
                     NotifyOnPropertyChanged(nameof(Wells));
                 }
             }
@@ -220,6 +232,7 @@ namespace Obnodex.WellAssignments.ViewModels
         private void Wells_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             SetWellNames();
+            WellSelected = Wells.Any(w => w.IsSelected);
         }
 
         /// <summary>
