@@ -232,10 +232,11 @@ namespace Obnodex.Wpf
             };
 
             TaskScheduler.UnobservedTaskException += (s, e) => {
-                LogUnhandledException(e.Exception, "TaskScheduler.UnobservedTaskException");
-                // The exception is marked observed so it is not raised again after it has been
-                // logged.
+                // The exception is marked observed so it is not raised again, and it is logged on
+                // the UI thread, which can show the crash window.
                 e.SetObserved();
+                var exception = e.Exception;
+                Dispatcher.BeginInvoke(new Action(() => LogUnhandledException(exception, "TaskScheduler.UnobservedTaskException")));
             };
         }
     }
