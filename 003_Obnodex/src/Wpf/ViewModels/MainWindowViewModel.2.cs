@@ -240,7 +240,7 @@ namespace Obnodex.Wpf.ViewModels
                 }
             }
         }
-        private bool IsUserResponseVisible
+        public bool IsUserResponseVisible
         {
             get => _isUserResponseVisible;
             set
