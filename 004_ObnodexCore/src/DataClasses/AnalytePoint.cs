@@ -596,14 +596,14 @@ namespace Obnodex.Core.DataClasses
                     // update the display string for included
                     if (!_included.HasValue)
                     {
-                        _includedAsString = null;
+                        IncludedAsString = null;
                     }
                     else
                     {
                         if (_included.Value)
-                            _includedAsString = "Included";
+                            IncludedAsString = "Included";
                         else
-                            _includedAsString = "Excluded";
+                            IncludedAsString = "Excluded";
                     }
                     NotifyOnPropertyChanged("Included");
                     if (_activeFieldType == FieldEnum.Included)
