@@ -57,15 +57,21 @@ namespace Obnodex.Core.DataMapper
             if (objectType.IsValueType || objectType == typeof(string)) { return obj; }
             else if (objectType.IsArray)
             {
-                // The element type is found again by trimming "[]" from the full name.
-                // Type.GetType only resolves names from the calling assembly or the core library,
-                // and a jagged name such as "Int32[][]" loses both brackets.
-                Type elementType = Type.GetType(objectType.FullName.Replace("[]", string.Empty));
+                // The copy is a clone of the array, so it keeps the array's element type, shape and
+                // bounds; jagged and multidimensional arrays are covered.
                 var array = obj as Array;
-                Array copied = Array.CreateInstance(elementType, array.Length);
+                Array copied = (Array)array.Clone();
+                int[] indices = new int[array.Rank];
                 for (int i = 0; i < array.Length; i++)
                 {
-                    copied.SetValue(Process(array.GetValue(i)), i);
+                    int rest = i;
+                    for (int d = array.Rank - 1; d >= 0; d--)
+                    {
+                        int length = array.GetLength(d);
+                        indices[d] = array.GetLowerBound(d) + rest % length;
+                        rest /= length;
+                    }
+                    copied.SetValue(Process(array.GetValue(indices)), indices);
                 }
                 // Convert.ChangeType returns the value itself when it already has the requested
                 // type, which is the case for an array built with the same element type.
@@ -227,12 +233,11 @@ namespace Obnodex.Core.DataMapper
 
             foreach (KeyValuePair<string, string> translation in dataMapperConfiguration.TranslationProperties)
             {
-                // First throws when a rename key has no matching public property, so every rename
-                // in the configuration must exist on both types or the whole fill fails.
-                var sourceMatchedProperty = fillSourceProperties.First(dsp => dsp.Name == translation.Key);
-                var targetMatchedProperty = fillTargetProperties.First(dtp => dtp.Name == translation.Value);
+                // A rename whose names have no matching public property on either type is skipped.
+                var sourceMatchedProperty = fillSourceProperties.FirstOrDefault(dsp => dsp.Name == translation.Key);
+                var targetMatchedProperty = fillTargetProperties.FirstOrDefault(dtp => dtp.Name == translation.Value);
 
-                var valueToSet = sourceMatchedProperty.GetValue(source);
+                var valueToSet = sourceMatchedProperty?.GetValue(source);
                 // The value is only written into target properties that are currently null. A
                 // value-type property boxes to a non-null value, so it is never topped up, even
                 // when it holds zero.
@@ -267,13 +272,12 @@ namespace Obnodex.Core.DataMapper
             {
                 foreach (KeyValuePair<string, string> translation in dataMapperConfiguration.TranslationProperties)
                 {
-                    // These lookups use First and throw when a rename names no property. That also
-                    // happens for renames meant only for fields, since the field pass runs after
-                    // this one.
-                    var sourceMatchedProperty = sourceProperties.First(dsp => dsp.Name == translation.Key);
-                    var targetMatchedProperty = targetProperties.First(dtp => dtp.Name == translation.Value);
+                    // A rename that names no property is skipped, which also covers renames meant
+                    // only for fields, since the field pass runs after this one.
+                    var sourceMatchedProperty = sourceProperties.FirstOrDefault(dsp => dsp.Name == translation.Key);
+                    var targetMatchedProperty = targetProperties.FirstOrDefault(dtp => dtp.Name == translation.Value);
 
-                    var valueToSet = sourceMatchedProperty.GetValue(source);
+                    var valueToSet = sourceMatchedProperty?.GetValue(source);
                     if (sourceMatchedProperty != null && targetMatchedProperty != null)
                     {
                         try
@@ -308,8 +312,7 @@ namespace Obnodex.Core.DataMapper
                 foreach (KeyValuePair<string, string> translation in dataMapperConfiguration.TranslationProperties)
                 {
                     // FirstOrDefault lets a rename that names no public field be skipped quietly,
-                    // so a rename can cover properties and fields together only as long as the
-                    // property pass above does not throw first.
+                    // so a rename can cover properties and fields together.
                     var sourceMatchedField = sourceFields.FirstOrDefault(dsp => dsp.Name == translation.Key);
                     var targetMatchedField = targetFields.FirstOrDefault(dtp => dtp.Name == translation.Value);
 
