@@ -27,8 +27,8 @@ namespace Obnodex.Core.DataService.LuminexCsv.DataTypeParser
                 {
                     var analyteCount = 1;
 
-                    // Stops at Count - 1, so the last analyte in the order is not read.
-                    while (analyteCount < analyteNameOrder.Count)
+                    // Runs through Count, so every analyte in the order is read.
+                    while (analyteCount <= analyteNameOrder.Count)
                     {
                         try
                         {
