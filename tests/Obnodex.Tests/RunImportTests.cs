@@ -81,6 +81,9 @@ namespace Obnodex.Tests
 
             Assert.Null(LuminexDataFileService.Create(Path.Combine(_folder, "missing.csv")));
             Assert.NotEmpty(LuminexDataFileService.Errors);
+
+            // A row short of values still opens, and plates count up to the highest plate number.
+            Assert.NotNull(LuminexDataFileService.Create(CopyOfSample(t => t.Replace("\"17234.8\",\"14523.3\",\"23179.8\",\"152\"", "\"17234.8\""))));
         }
 
         [Fact]

@@ -46,10 +46,10 @@ namespace Obnodex.Core.DataService.LuminexCsv.DataTypeParser
                             string[] arr = line.Skip(2).ToArray();
                             for (int z = 0; z < analyteOrder.Count; z++)
                             {
-                                // This guard compares against the full line, not arr, so a row
-                                // with fewer values than analytes can still index past the end of
+                                // This guard compares against arr, so a row with fewer values
+                                // than analytes stops before indexing past the end of
                                 // arr.
-                                if (z > line.Length - 1)
+                                if (z > arr.Length - 1)
                                     break;
                                 // ToString() is the subclass type name and keys the data category.
                                 // When the location does not take the value, it goes to the
@@ -82,7 +82,7 @@ namespace Obnodex.Core.DataService.LuminexCsv.DataTypeParser
                     string[] arr = line.Skip(2).ToArray();
                     for (int z = 0; z < arr.Length; z++)
                     {
-                        info.SetValue(locationModel, line[z]);
+                        info.SetValue(locationModel, arr[z]);
                     }
                 }
             }
