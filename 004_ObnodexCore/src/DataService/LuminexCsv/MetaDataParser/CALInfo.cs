@@ -36,10 +36,9 @@ namespace Obnodex.Core.DataService.LuminexCsv.MetaDataParser
 
                 int countAddedKeys = 0;
                 foreach (var metaData in parsedData) {
-                    // Rows used by this dictionary: its data rows plus one header row. For
-                    // example, two data rows give 3.
-                    int fileAddedKeyCount = metaData.ElementAt(0).Value.Count + 1;
-                    countAddedKeys += fileAddedKeyCount;
+                    // Rows used by this dictionary: its data rows plus one header row and one title
+                    // row. For example, two data rows give 4.
+                    int fileAddedKeyCount = metaData.ElementAt(0).Value.Count + 2;
 
                     string nameCal = "";
                     // Takes the last title at or before the running row count. This assumes
@@ -56,6 +55,8 @@ namespace Obnodex.Core.DataService.LuminexCsv.MetaDataParser
                             nameCal = header.Item1;
                         }
                     }
+
+                    countAddedKeys += fileAddedKeyCount;
 
                     var model = new Obnodex.Core.LuminexCsv.Models.CALInfoModel
                     {
