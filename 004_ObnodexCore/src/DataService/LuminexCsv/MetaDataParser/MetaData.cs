@@ -20,14 +20,18 @@ namespace Obnodex.Core.DataService.LuminexCsv.MetaDataParser
             if (indexHeader > 0)
             {
                 var indexNextSamplesHeader = data.FindIndex(indexHeader, d => d[0].Contains("Samples"));
+                if (indexNextSamplesHeader < 0)
+                {
+                    indexNextSamplesHeader = data.Count;
+                }
                 var indexNewMetaDataHeader = data.FindIndex(indexHeader, d => d[0].Contains(":"));
                 // No later ":" row means the section runs to a "Samples" row.
                 if (indexNewMetaDataHeader < 0)
                 {
                     indexNewMetaDataHeader = int.MaxValue;
                 }
-                // If neither a "Samples" row nor a ":" row follows, indexEnd is -1. GetRange then
-                // gets a negative count.
+                // If neither a "Samples" row nor a ":" row follows, the section runs to the end
+                // of the data.
                 var indexEnd = indexNextSamplesHeader < indexNewMetaDataHeader ? indexNextSamplesHeader : indexNewMetaDataHeader;
 
                 return data.GetRange(indexHeader, indexEnd - indexHeader);
