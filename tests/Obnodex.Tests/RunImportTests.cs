@@ -84,6 +84,7 @@ namespace Obnodex.Tests
 
             // A row short of values still opens, and plates count up to the highest plate number.
             Assert.NotNull(LuminexDataFileService.Create(CopyOfSample(t => t.Replace("\"17234.8\",\"14523.3\",\"23179.8\",\"152\"", "\"17234.8\""))));
+            Assert.Equal(2, LuminexDataFileService.Create(CopyOfSample(t => t.Replace("\"1(1,A1)\",\"Background0\",\"14.0\"", "\"1(2,A1)\",\"Background0\",\"14.0\""))).Plates.Count);
         }
 
         [Fact]

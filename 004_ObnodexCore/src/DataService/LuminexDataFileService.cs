@@ -280,13 +280,12 @@ namespace Obnodex.Core.DataService
                     //This gets the max value
                     var aloc = line[0];
                     // For "1(3,x)" this takes the text between "(" and the first ",", giving 3.
-                    // Each row that parses overwrites totalPlates, so the last data row decides
-                    // the plate count, not the largest value.
+                    // Each row that parses raises totalPlates to the largest value seen so far.
                     var firstBracket = line[0].IndexOf("(") + 1;
                     var secondBracket = line[0].IndexOf(",");
                     if (int.TryParse(aloc.Substring(firstBracket, secondBracket - firstBracket), out int result))
                     {
-                        totalPlates = result;
+                        totalPlates = Math.Max(totalPlates, result);
                     }
                 }
             }
@@ -317,7 +316,7 @@ namespace Obnodex.Core.DataService
                 // with any "CRC32:" label removed. If the marker is missing, the error is recorded
                 // and FileCrc32 stays unset.
                 var locCRC = ProcessedCsv.IndexOf(ProcessedCsv.Where(pc => pc[0] == "-- CRC --").First());
-                var theCRC = ("0x" + ProcessedCsv.ElementAt(locCRC + 1)[0]).Replace("CRC32:", "").Trim();
+                var theCRC = "0x" + ProcessedCsv.ElementAt(locCRC + 1)[0].Replace("CRC32:", "").Trim();
                 run.FileCrc32 = theCRC;
             }
             catch (Exception e)
