@@ -322,6 +322,7 @@ namespace Obnodex.Core.Logging
                 // "dtl-" prefix.
                 foreach (PropertyInfo prop in additionalInfo.GetType().GetProperties())
                 {
+                    if (prop.GetIndexParameters().Length > 0) continue;
                     if (prop.GetValue(additionalInfo) != null)
                     {
                         if (logEntry.AdditionalInfo.ContainsKey("dtl-" + prop.Name))
@@ -349,8 +350,8 @@ namespace Obnodex.Core.Logging
         }
 
         /// <summary>
-        /// Deletes everything past the first 45 files in descending name order. Example: 50 files
-        /// means the last 5 names are removed. The order follows the names, not the file dates.
+        /// Deletes everything past the first 45 files, newest first. Example: 50 files
+        /// means the 5 oldest are removed. The order follows the file dates, not the names.
         /// </summary>
         public static void CleanUpLogFolder()
         {
@@ -363,7 +364,7 @@ namespace Obnodex.Core.Logging
 
                 var files = Directory.GetFiles(LogLocation)
                                         .Select(fn => new FileInfo(fn))
-                                        .OrderByDescending(f => f.Name, StringComparer.OrdinalIgnoreCase)
+                                        .OrderByDescending(f => f.LastWriteTimeUtc)
                                         .ToList();
 
                 if (files.Count > MaxFiles)
@@ -380,9 +381,9 @@ namespace Obnodex.Core.Logging
             }
             catch (Exception e)
             {
-                // A failure here during the static constructor calls back into Logger before its
-                // sinks exist.
-                Logger.LogError("Failed TO Clean Dx Logger", e);
+                // A failure here during the static constructor is not logged, as the sinks do not
+                // exist yet.
+                if (_errorLogger != null) Logger.LogError("Failed TO Clean Dx Logger", e);
             }
         }
 
