@@ -35,17 +35,16 @@ namespace Obnodex.Core.LuminexCsv.Models
         /// <param name="sampleName">Name of the sample.</param>
         public PlateModel GetPlateBySampleName(string sampleName)
         {
-            // Matches on substring, so a name that is part of another sample's name can pick that
-            // sample's plate. Throws InvalidOperationException when no plate matches, and also
-            // when Plates is empty.
-            return Plates.First(plate => plate.Locations.Any(location => location.SampleName.Contains(sampleName)));
+            // Matches on the exact sample name. Throws InvalidOperationException when no plate
+            // matches, and also when Plates is empty.
+            return Plates.First(plate => plate.Locations.Any(location => location.SampleName == sampleName));
         }
 
         /// <summary>Gets the locations of sample.</summary>
         /// <param name="sampleName">Name of the sample.</param>
         public IEnumerable<LocationModel> GetLocationsOfSample(string sampleName)
         {
-            // Unlike GetPlateBySampleName this needs an exact match. The query is deferred, so it
+            // Like GetPlateBySampleName this needs an exact match. The query is deferred, so it
             // reads Plates when enumerated, not when called.
             return Plates.SelectMany(p => p.Locations).Where(l => l.SampleName == sampleName);
         }
