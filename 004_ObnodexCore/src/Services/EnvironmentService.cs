@@ -124,7 +124,8 @@ namespace Obnodex.Core.Services
 
             //CONFIG
             var userConfigSource = Path.Combine(LocalAppDataPath, "jaldevan");
-            if (Directory.Exists(userConfigSource))
+            if (Directory.Exists(userConfigSource)
+                && !_currentUserAppDataPath.StartsWith(userConfigSource + "\\", StringComparison.OrdinalIgnoreCase))
             {
                 // Recursive delete; any open file inside makes this throw, and nothing here
                 // catches it.
@@ -132,7 +133,8 @@ namespace Obnodex.Core.Services
             }
 
             var commonConfigSource = Path.Combine(CommonAppDataPath, "jaldevan");
-            if (Directory.Exists(commonConfigSource))
+            if (Directory.Exists(commonConfigSource)
+                && !_currentAppDataPath.StartsWith(commonConfigSource + "\\", StringComparison.OrdinalIgnoreCase))
             {
                 Directory.Delete(commonConfigSource, true);
             }
