@@ -386,6 +386,7 @@ namespace Obnodex.Curve.ViewModels
                         string analyteName = JsonConvert.SerializeObject(AnalyteSelectorViewModel.SelectedAnalyte);
 
                         AnalyteSelectorViewModel.SelectedAnalyte = analyte;
+                        UndoRedoHistoryPause = true;
                         AnalyteSelectorViewModel.SelectedAssaySet = analyteSelected.SelectedAssaySet;
 
                         UndoRedoHistoryPause = false;
@@ -1145,8 +1146,8 @@ namespace Obnodex.Curve.ViewModels
                 if (selectedAnalyte != null)
                 {
                     // GetCurveParameters
-                    var analyteCurve = analyte.CurveData.First(a => a.AssaySet == _selectedAssaySet);
-                    var selectedAnalyteCurve = selectedAnalyte.CurveData.First(a => a.AssaySet == _selectedAssaySet);
+                    var analyteCurve = analyte.CurveData.FirstOrDefault(a => a.AssaySet == _selectedAssaySet);
+                    var selectedAnalyteCurve = selectedAnalyte.CurveData.FirstOrDefault(a => a.AssaySet == _selectedAssaySet);
                     if (analyteCurve != null && selectedAnalyteCurve != null)
                     {
                         selectedAnalyteCurve.AssaySet = analyteCurve.AssaySet;
