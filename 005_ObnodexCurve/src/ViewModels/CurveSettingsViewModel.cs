@@ -209,17 +209,19 @@ namespace Obnodex.Curve.ViewModels
                     {
                         // _selectedAnalyte is already set, so the Selected* setters below look up
                         // this same curve. They receive the curve's own values, so their change
-                        // checks find no difference and no recalculation runs. CurveData must hold
-                        // a curve for the current assay set, because First throws when none
-                        // matches.
-                        CurveModel cm = this._selectedAnalyte.CurveData.First(a => a.AssaySet == _selectedAssaySet);
+                        // checks find no difference and no recalculation runs. If CurveData holds
+                        // no curve for the current assay set, the dropdowns keep their values.
+                        CurveModel cm = this._selectedAnalyte.CurveData.FirstOrDefault(a => a.AssaySet == _selectedAssaySet);
                         // The analyte is told which set is shown, so its calculations and display
                         // follow the panel.
                         _selectedAnalyte.SelectedAssaySet = _selectedAssaySet;
-                        this.SelectedCurveFit = cm.CurveFit;
-                        this.SelectedCurveWeighting = cm.CurveWeighting;
-                        this.SelectedRecoveryRange = cm.RecoveryRange;
-                        this.SelectedConcentrationCvLimit = cm.ConcentrationCvLimit;
+                        if (cm != null)
+                        {
+                            this.SelectedCurveFit = cm.CurveFit;
+                            this.SelectedCurveWeighting = cm.CurveWeighting;
+                            this.SelectedRecoveryRange = cm.RecoveryRange;
+                            this.SelectedConcentrationCvLimit = cm.ConcentrationCvLimit;
+                        }
                     }
 
                     NotifyOnPropertyChanged(nameof(SelectedAnalyte));
@@ -246,7 +248,7 @@ namespace Obnodex.Curve.ViewModels
                         _selectedAnalyte.SelectedAssaySet = this._selectedAssaySet;
 
                         // need to change curve fit settings to match assay set
-                        CurveModel cm = this._selectedAnalyte.CurveData.Find(obj => obj.AssaySet == _selectedAssaySet);
+                        CurveModel cm = this._selectedAnalyte.CurveData?.Find(obj => obj.AssaySet == _selectedAssaySet);
                         // If the analyte has no curve for this set, the dropdowns keep the
                         // previous set's values. The next edit then finds no curve and changes
                         // nothing.
