@@ -187,8 +187,10 @@ namespace Obnodex.Curve.Views
 			using (MemoryStream ms = new MemoryStream())
 			{
 				this._chart.ExportToImage(ms);
+				ms.Position = 0;
 				var imgsrc = new BitmapImage();
 				imgsrc.BeginInit();
+				imgsrc.CacheOption = BitmapCacheOption.OnLoad;
 				imgsrc.StreamSource = ms;
 				imgsrc.EndInit();
 
@@ -217,7 +219,11 @@ namespace Obnodex.Curve.Views
 			{
 				this._chart.ExportToImage(ms);
 
-				return Image.FromStream(ms);
+				ms.Position = 0;
+				using (Image img = Image.FromStream(ms))
+				{
+					return new System.Drawing.Bitmap(img);
+				}
 
 			}
 		}
