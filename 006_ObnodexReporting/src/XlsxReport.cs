@@ -90,8 +90,9 @@ namespace Obnodex.Reporting
                     InformationWorksheet.Create(ws, runData, filePath, inputFilePath);
 
                     // Assay sets are taken from the first analyte's curve data, so every analyte
-                    // is assumed to share those sets; a null runData or empty list fails here.
-                    foreach (var assaySet in runData.Analytes[0].CurveData)
+                    // is assumed to share those sets; a null runData fails here and an empty list
+                    // yields no assay sets.
+                    foreach (var assaySet in runData.Analytes.Take(1).SelectMany(a => a.CurveData))
                     {
                         var wsheet = workbook.Worksheets.Add("A" + assaySet.AssaySet + "_" + "Summary");
                         cts?.Token.ThrowIfCancellationRequested();
@@ -101,7 +102,7 @@ namespace Obnodex.Reporting
                         prProg.TickOne(progress);
                     }
 
-                    foreach (var assaySet in runData.Analytes[0].CurveData)
+                    foreach (var assaySet in runData.Analytes.Take(1).SelectMany(a => a.CurveData))
                     {
                         var wsheet = workbook.Worksheets.Add("A" + assaySet.AssaySet + "_" + "Curves");
                         cts?.Token.ThrowIfCancellationRequested();
@@ -115,7 +116,7 @@ namespace Obnodex.Reporting
                         prProg.TickOne(progress);
                     }
 
-                    foreach (var assaySet in runData.Analytes[0].CurveData)
+                    foreach (var assaySet in runData.Analytes.Take(1).SelectMany(a => a.CurveData))
                     {
                         foreach (var analyte in runData.Analytes)
                         {
@@ -139,7 +140,8 @@ namespace Obnodex.Reporting
 
                             // Two analytes whose names sanitize to the same string give a
                             // duplicate sheet name in the same assay set.
-                            var wsheet = workbook.Worksheets.Add("A" + assaySet.AssaySet + "_" + analyteName);
+                            var sheetName = "A" + assaySet.AssaySet + "_" + analyteName;
+                            var wsheet = workbook.Worksheets.Add(sheetName.Length > 31 ? sheetName.Substring(0, 31) : sheetName);
                             AnalyteWorksheet.Create(wsheet, analyte, dispatcher, Convert.ToInt32(assaySet.AssaySet));
                             prProg.TickOne(progress);
 
