@@ -397,13 +397,20 @@ namespace Obnodex.Results.Models
             {
                 if (Info.DisplayFormat != null)
                 {
-                    // This relies on EditSettings created at initialization. The column must have
-                    // had a DisplayFormat when it was first set up.
+                    // EditSettings is created here when initialization did not create it.
+                    if (AssociatedObject.EditSettings == null)
+                    {
+                        AssociatedObject.EditSettings = new TextEditSettings();
+                        AssociatedObject.EditSettings.HorizontalContentAlignment = EditSettingsHorizontalAlignment.Right;
+                    }
                     AssociatedObject.EditSettings.DisplayFormat = Info.DisplayFormat;
                 }
                 else
                 {
-                    AssociatedObject.EditSettings.DisplayFormat = null;
+                    if (AssociatedObject.EditSettings != null)
+                    {
+                        AssociatedObject.EditSettings.DisplayFormat = null;
+                    }
                 }
             }
             // For status-coloured columns every property change, including ones already handled
