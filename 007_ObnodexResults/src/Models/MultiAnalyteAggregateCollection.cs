@@ -70,7 +70,10 @@ namespace Obnodex.Results.Models
 		
 		~MultiAnalyteAggregateCollection()
 		{
-			this.ClearItems();
+			if (this._allAnalytes != null)
+			{
+				this.ClearItems();
+			}
 		}
 		
 		public static ObservableCollection<MultiAnalytePoint> GetMultiAnalytePointReplicates(ObservableCollection<AnalyteModel> analytes)
