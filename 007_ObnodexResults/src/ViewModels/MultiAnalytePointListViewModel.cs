@@ -365,6 +365,7 @@ public class MultiAnalytePointListViewModel : ViewModelBase, IChildrenDisposable
 
     private void UpdateConcCVAndRecoveryRangeCheck()
     {
+        if (this.AggregatePoints == null) { return; }
         foreach (MultiAnalytePoint aggregate in this.AggregatePoints)
         {
             // i walks Analytes and AnalytePoints in step. This assumes each aggregate's

@@ -329,6 +329,7 @@ namespace Obnodex.Results.ViewModels
         /// </summary>
         private void TableOptionsViewModel_ExpandCollapseAllRowsRequested(bool expand)
         {
+            if (MultiAnalytePointListViewModel.AggregatePoints == null) { return; }
             //Save old history if available
             if (expand)
             {
@@ -372,7 +373,7 @@ namespace Obnodex.Results.ViewModels
 
                 }
             }
-            else if (e.PropertyName == nameof(TableMultiOptionsViewModel.ResetIncluded) || e.PropertyName == nameof(TableMultiOptionsViewModel.RemoveLowBeadCounts))
+            else if ((e.PropertyName == nameof(TableMultiOptionsViewModel.ResetIncluded) || e.PropertyName == nameof(TableMultiOptionsViewModel.RemoveLowBeadCounts)) && MultiAnalytePointListViewModel.AggregatePoints != null)
             {
                 // Both operations change Included on many points at once, so every aggregate point
                 // is saved before the change.
