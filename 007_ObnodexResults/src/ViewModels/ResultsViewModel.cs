@@ -554,6 +554,7 @@ namespace Obnodex.Results.ViewModels
                 var rstate = JsonConvert.SerializeObject(CurveListViewModel.AssayCurveAnalyte);
                 UndoRedoHistoryPause = true;
                 CurveListViewModel.AssayCurveAnalyte = JsonConvert.DeserializeObject<FullyObservableCollection<AssayAndCurveAnalyte>>(state as string);
+                CurveListViewModel.AssayCurveAnalyte.ItemPropertyChanging += AssayCurveAnalyte_ItemPropertyChanging;
                 UndoRedoHistoryPause = false;
                 return rstate;
             }
