@@ -149,7 +149,7 @@ namespace Jaldevan.Core.Wpf.Services
             {
                 var _dataObject = new DataObject();
                 // With autoConvert false, the data is offered only under the given format.
-                _dataObject.SetData(format, s, false);
+                _dataObject.SetData(format ?? s.GetType().FullName, s, false);
                 // The copy flag keeps the data on the clipboard after the application exits.
                 Clipboard.SetDataObject(_dataObject, true);
             }
