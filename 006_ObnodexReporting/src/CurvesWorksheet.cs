@@ -191,9 +191,8 @@ namespace Obnodex.Reporting
 
                     row++;
 
-                    // Called on report with no null check, so a progress report must be supplied
-                    // whenever any row matches.
-                    report.TickOne(progress);
+                    // Skipped when no progress report is supplied.
+                    report?.TickOne(progress);
 
                     // Cancellation is checked after each completed row, so rows already written
                     // stay on the sheet.
