@@ -23,7 +23,7 @@ namespace Obnodex.Reporting
 
             // Covers the seven fixed columns plus every analyte column, with a little spare width
             // beyond the last analyte.
-            var boldRows = ws.Range.FromLTRB(0, 0, runData.Analytes.Count() + 6, 0);
+            var boldRows = ws.Range.FromLTRB(0, 0, (runData.Analytes?.Count() ?? 0) + 6, 0);
             boldRows.Font.Bold = true;
             boldRows.FillColor = System.Drawing.Color.WhiteSmoke;
             boldRows.Borders.SetAllBorders(System.Drawing.Color.White, BorderLineStyle.Thin);
