@@ -53,18 +53,18 @@ namespace Obnodex.WellAssignments.Helpers
 
             var scrollViewerChanged = sender as ScrollViewer;
 
-            var plateAssignmentLeft = Extensions.FindParent<DataGrid>(scrollViewerChanged);
-            var grid = Extensions.FindParent<Grid>(plateAssignmentLeft);
+            var dataGridChanged = Extensions.FindParent<DataGrid>(scrollViewerChanged);
+            var grid = Extensions.FindParent<Grid>(dataGridChanged);
 
-            if (plateAssignmentLeft == null || ((CollectionView)plateAssignmentLeft.Items).Count <= 0) return;
+            if (dataGridChanged == null || ((CollectionView)dataGridChanged.Items).Count <= 0) return;
 
             // Only these two grids sync, and each looks up the other by name inside the nearest
             // parent Grid.
-            if (plateAssignmentLeft.Name != "EditableDataGrid" && plateAssignmentLeft.Name != "PlateAssignmentGroupsDataGrid") return;
+            if (dataGridChanged.Name != "EditableDataGrid" && dataGridChanged.Name != "PlateAssignmentGroupsDataGrid") return;
 
-            var vm = plateAssignmentLeft.DataContext as WellAssignmentsViewModel;
-            var dataGridToogleName = plateAssignmentLeft.Name == "EditableDataGrid" ? "PlateAssignmentGroupsDataGrid" : "EditableDataGrid";
-            var plateAssignment = Extensions.FindControl<DataGrid>(grid, typeof(ExtendedDataGrid), dataGridToogleName);
+            var vm = dataGridChanged.DataContext as WellAssignmentsViewModel;
+            var otherDataGridName = dataGridChanged.Name == "EditableDataGrid" ? "PlateAssignmentGroupsDataGrid" : "EditableDataGrid";
+            var plateAssignment = Extensions.FindControl<DataGrid>(grid, typeof(ExtendedDataGrid), otherDataGridName);
             var plateAssignmentScrollViewer = Extensions.FindControl<ScrollViewer>(plateAssignment, typeof(ScrollViewer), "DG_ScrollViewer");
 
             if (plateAssignment == null || vm == null || e == null) return;
