@@ -159,6 +159,14 @@ namespace Obnodex.Tests
             MessageStore.Instance.MessageClosing += () => closed = true;
             MessengerService.Instance.NotifyColleagues("MessageStoreClosing");
             Assert.True(closed);
+
+            // A reply given while the request is still being sent ends the wait with that reply.
+            Action<object> answerAtOnce = store => MessengerService.Instance.NotifyColleagues("MainMessageServiceResponse", "Run2");
+            MessengerService.Instance.Subscribe("MainMessageServiceRequest", answerAtOnce);
+            var input = MessageStore.Instance.SetInputRequestMessage("New run name?");
+            Assert.Same(input, await Task.WhenAny(input, Task.Delay(TimeSpan.FromSeconds(5))));
+            MessengerService.Instance.Unregister("MainMessageServiceRequest", answerAtOnce);
+            Assert.Equal("Run2", MessageStore.Instance.Response);
         }
     }
 }

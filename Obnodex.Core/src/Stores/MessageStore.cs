@@ -80,11 +80,10 @@ namespace Obnodex.Core.Stores
                     CurrentMessageType = messageType;
                     AutoClose = false;
 
-                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
-                    // The flag is set after the request is sent, so a reply raised synchronously
-                    // inside NotifyColleagues is overwritten and the loop waits for a further
-                    // reply.
+                    // The flag is set before the request is sent, so a reply raised synchronously
+                    // inside NotifyColleagues clears it and the loop ends at once.
                     _waitingForResponse = true;
+                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
                     while (_waitingForResponse)
                     {
                         Task.Delay(5).Wait();
@@ -108,8 +107,8 @@ namespace Obnodex.Core.Stores
                     CurrentMessageType = MessageType.Input;
                     AutoClose = false;
 
-                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
                     _waitingForResponse = true;
+                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
                     while (_waitingForResponse)
                     {
                         Task.Delay(5).Wait();
@@ -119,13 +118,13 @@ namespace Obnodex.Core.Stores
         }
 
         /// <summary>
-        /// Releases the waiting loop, then stores the reply; a waiter can resume before Response
-        /// holds the new value.
+        /// Stores the reply, then releases the waiting loop, so a waiter resumes with Response
+        /// already holding the new value.
         /// </summary>
         private void OnMainMessageServiceResponse(object response)
         {
-            _waitingForResponse = false;
             Response = response;
+            _waitingForResponse = false;
         }
 
         private void MessageStoreClosing(object response)

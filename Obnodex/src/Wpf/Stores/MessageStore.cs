@@ -89,8 +89,8 @@ namespace Obnodex.Wpf.Stores
                     CurrentCaption = caption;
                     CurrentMessageType = messageType;
                     AutoClose = false;
-                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
                     _waitingForResponse = true;
+                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
                     // Polls every 5 ms on a pool thread until OnMainMessageServiceResponse clears
                     // the flag. The awaiting caller resumes only after that.
                     while (_waitingForResponse)
@@ -111,8 +111,8 @@ namespace Obnodex.Wpf.Stores
                     CurrentCaption = caption;
                     CurrentMessageType = MessageType.Input;
                     AutoClose = false;
-                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
                     _waitingForResponse = true;
+                    MessengerService.Instance.NotifyColleagues("MainMessageServiceRequest", this);
                     while (_waitingForResponse)
                     {
                         Task.Delay(5).Wait();
@@ -125,8 +125,8 @@ namespace Obnodex.Wpf.Stores
         #region Private methods
         private void OnMainMessageServiceResponse(object response)
         {
-            _waitingForResponse = false;
             Response = response;
+            _waitingForResponse = false;
         }
 
         private void MessageStoreClosing(object response)
